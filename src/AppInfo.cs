@@ -15,7 +15,6 @@ using System.Data.SqlServerCe;
 using WPFMediaKit.DirectShow.Controls;
 using Infralution.Localization.Wpf;
 using System.Globalization;
-using pjsua2;
 using DirectShowLib;
 
 namespace RalriRix

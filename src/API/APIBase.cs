@@ -56,8 +56,6 @@ namespace RalriRix.API {
 				OnUnauthorized();
 			}
 
-			response.EnsureSuccessStatusCode();
-
 			return response;
 		}
 
@@ -77,8 +75,6 @@ namespace RalriRix.API {
 				OnUnauthorized();
 			}
 			
-			response.EnsureSuccessStatusCode();
-
 			return response;
 		}
 
@@ -102,8 +98,6 @@ namespace RalriRix.API {
 				OnUnauthorized();
 			}
 			
-			response.EnsureSuccessStatusCode();
-
 			return response;
 		}
 

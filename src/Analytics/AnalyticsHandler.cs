@@ -383,7 +383,7 @@ namespace RalriRix.Analytics
                     case API.MessageType.MESSAGE_TYPE_IMAGE:
                         label = "image";
                         break;
-                    case API.MessageType.MESSAGE_TYPE_BLOCKED:
+                    case API.MessageType.MESSAGE_TYPE_SYSTEM:
                         label = "system";
                         break;
                     case API.MessageType.MESSAGE_TYPE_VIDEO:

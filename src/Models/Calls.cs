@@ -9,8 +9,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using RalriRix.API;
 using RalriRix.Calling;
-using RalriRix.Collections;
-using RalriRix.Controls;
 
 namespace RalriRix.Models
 {

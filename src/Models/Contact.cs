@@ -182,7 +182,7 @@ namespace RalriRix.Models
             if (!contactType.HasValue)
             {
                 // The type is inferred in order: number first, then email, otherwise username.
-                this.ContactType = Utilities.IsNumber(contactValue) ? RalriRix.API.ContactType.CONTACT_TYPE_PSTN : Utilities.IsEmail(contactValue) ? RalriRix.API.ContactType.CONTACT_TYPE_EMAIL : RalriRix.API.ContactType.CONTACT_TYPE_USERNAME;
+                this.ContactType = Utilities.IsNumber(contactValue) ? RalriRix.API.ContactType.CONTACT_TYPE_PHONE : Utilities.IsEmail(contactValue) ? RalriRix.API.ContactType.CONTACT_TYPE_EMAIL : RalriRix.API.ContactType.CONTACT_TYPE_TN;
             }
             else
             {

@@ -26,7 +26,7 @@ namespace RalriRix.Models
         private Messages()
         {
             CollectionChanged = new AsyncDelegate<NotifyCollectionChangedEventArgs>();
-            using (var c = new RalriRixDataContext(readOnly: true))
+            using (var c = new RalriRixDataContext(trackWrites: true))
             {
                 try
                 {
@@ -65,7 +65,7 @@ namespace RalriRix.Models
 
             await Task.Run(async () =>
             {
-                using (var c = new RalriRixDataContext(readOnly: true))
+                using (var c = new RalriRixDataContext(trackWrites: true))
                 {
                     foreach (Message m in messages)
                     {
@@ -182,7 +182,7 @@ namespace RalriRix.Models
             // notification below is still raised for it.
             await Task.Run(delegate
             {
-                using (var c = new RalriRixDataContext(readOnly: true))
+                using (var c = new RalriRixDataContext(trackWrites: true))
                 {
                     var realMsg = c.Messages.SingleOrDefault(m => m.ID == msg.ID);
                     if (realMsg == null)
@@ -215,7 +215,7 @@ namespace RalriRix.Models
         {
             await Task.Run(() =>
             {
-                using (var c = new RalriRixDataContext(readOnly: true))
+                using (var c = new RalriRixDataContext(trackWrites: true))
                 {
                     var ids = messages.Select(m2 => m2.ID).ToList();
                     // IDs are copied to a list first so the Contains can be turned into a SQL IN
@@ -268,7 +268,7 @@ namespace RalriRix.Models
         {
             return await Task.Run(() =>
             {
-                using (var c = new RalriRixDataContext(readOnly: true))
+                using (var c = new RalriRixDataContext(trackWrites: true))
                 {
                     return c.Messages.Any(predicate);
                 }
@@ -282,7 +282,7 @@ namespace RalriRix.Models
         /// </summary>
         public List<Message> List(Func<Message, bool> predicate, int limit = -1, DateTime? olderThan = null)
         {
-            using (var c = new RalriRixDataContext(readOnly: true))
+            using (var c = new RalriRixDataContext(trackWrites: true))
             {
                 var loadOptions = new DataLoadOptions();
                 loadOptions.LoadWith<Message>(m => m.Contact);

@@ -6,11 +6,9 @@ using System.Security.Permissions;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Reflection;
-using RalriRix.Lib;
 using RalriRix.Views;
 using Newtonsoft.Json;
 using System.Windows.Media;
-using RalriRix.Windows;
 using System.Windows;
 using RalriRix.API;
 using RalriRix.Calling;
@@ -133,9 +131,9 @@ namespace RalriRix.Models
 
         private async void Messaging_OnMessageReceived(Message sender, EventArgs args)
         {
-            if (sender.Type == MessageType.Text)
+            if (sender.Type == MessageType.MESSAGE_TYPE_SYSTEM)
             {
-                // A text message's Content is JSON, and its "string" field is what the toast
+                // A system message's Content is JSON, and its "string" field is what the toast
                 // shows.
                 dynamic json = JsonConvert.DeserializeObject(sender.Content);
 

@@ -63,7 +63,7 @@ namespace RalriRix.ViewModels
 					{
 						this.callTimer.Start();
 					}
-					else if (ac.State == ActiveCall.CallState.Ended && conv != null)
+					else if (ac.State == ActiveCall.CallState.None && conv != null)
 					{
 						conv.IsInCall = false;
 					}

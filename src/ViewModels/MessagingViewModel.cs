@@ -59,6 +59,7 @@ namespace RalriRix.ViewModels
             Models.Conversations.Instance.CollectionChanged += Conversations_CollectionChanged;
             Calling.Calling.Instance.OnCallReceived += Instance_OnCallReceived;
             Calling.Calling.Instance.OnCallMade += Instance_OnCallMade;
+            Calling.Calling.Instance.OnCallEnded += Instance_OnCallEnded;
             APIBase.OnConnectionError += APIBase_OnConnectionError;
             // Reconnect countdown, ticking once a second while disconnected. RefreshTime is the
             // number of seconds shown before the next try. At 1 the server is probed. On failure
@@ -134,6 +135,11 @@ namespace RalriRix.ViewModels
         private void Instance_OnCallMade(Calling.ActiveCall sender, EventArgs args)
         {
             CurrentCall = new CallViewModel(sender);
+        }
+
+        private void Instance_OnCallEnded(Calling.ActiveCall sender, EventArgs args)
+        {
+            CurrentCall = null;
         }
 
         /// <summary>

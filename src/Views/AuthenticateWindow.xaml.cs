@@ -1,6 +1,4 @@
 using System.Windows.Controls;
-using RalriRix.Authentication;
-using RalriRix.Views.Pages;
 
 namespace RalriRix.Views
 {

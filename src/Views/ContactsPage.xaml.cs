@@ -84,7 +84,7 @@ namespace RalriRix.Views
                             };
                         }
                         view.Refresh();
-                    }).Task);
+                    })).Task;
                 };
             }
             // Appending a space makes currentSearch differ from any trimmed search text, so the

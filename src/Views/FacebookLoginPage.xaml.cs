@@ -104,7 +104,7 @@ namespace RalriRix.Views
             }
             var result = await RalriRix.API.Sessions.FacebookSignUp(Username.Text, AppInfo.Instance.Email, AppInfo.Instance.FacebookUserID, AppInfo.Instance.FacebookAccessToken, AppInfo.Instance.FirstName, AppInfo.Instance.LastName);
             switch (result) {
-                case RalriRix.API.Sessions.SignUpStatus.Success:
+                case RalriRix.API.Sessions.SignUpStatus.Normal:
                     ErrorBanner.Visibility = Visibility.Hidden;
                     LoadingOverlay.Visibility = Visibility.Hidden;
                     Window.GetWindow(this).Close();

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using RalriRix.API;
-using RalriRix.API.Sessions;
+using static RalriRix.API.Sessions;
 using System.Windows.Media.Animation;
 using System.Net.Http;
 
@@ -94,6 +94,11 @@ namespace RalriRix.Views
 		private void SignUp_Click(object sender, RoutedEventArgs e)
 		{
 			this.NavigationService.Navigate(Views.AuthenticateWindow.Pages.SignUpPage);
+		}
+
+		private void FacebookLogin_Click(object sender, RoutedEventArgs e)
+		{
+			this.NavigationService.Navigate(Views.AuthenticateWindow.Pages.FacebookLoginPage);
 		}
 
 		private void ForgotPassword_Click(object sender, RoutedEventArgs e)

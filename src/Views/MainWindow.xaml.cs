@@ -213,6 +213,7 @@ namespace RalriRix.Views
                 TabsListBox.SelectedIndex = 0;
 
                 var toastHandler = Models.ToastNotifications.Instance;
+                toastHandler.SetBrowser(PushBrowser);
                 await Attempt(async () => await MessagingViewModel.Instance.InitialLoad());
                 Models.BackgroundUpdate.Start();
 

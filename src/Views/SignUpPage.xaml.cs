@@ -66,7 +66,7 @@ namespace RalriRix.Views {
             // Call sign up method.
             var status = await Sessions.SignUp(Username.Text, Email.Text, Password.Password, FirstName.Text, LastName.Text, dateOfBirth, gender);
             // After a success the window is closed, but the banner lines below still run.
-            if (status == Sessions.SignUpStatus.Success) {
+            if (status == Sessions.SignUpStatus.Normal) {
                 Window.GetWindow(this).Close();
             } else if (status == Sessions.SignUpStatus.EmailUsed) {
                 ErrorBanner.Text = "Email is already in use";

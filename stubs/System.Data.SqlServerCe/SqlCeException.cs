@@ -1,0 +1,27 @@
+// Stand-in for System.Data.SqlServerCe (SQL Server Compact). Not the real library: it holds only
+// the exception type RalriRix catches. The database engine itself is a host component that LINQ
+// to SQL loads on Windows; it is not part of this stand-in.
+
+using System;
+using System.Data.Common;
+
+namespace System.Data.SqlServerCe
+{
+    /// <summary>
+    /// An error reported by the SQL Server Compact engine.
+    /// </summary>
+    public class SqlCeException : DbException
+    {
+        public SqlCeException()
+        {
+        }
+
+        public SqlCeException(string message) : base(message)
+        {
+        }
+
+        public SqlCeException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

@@ -1,0 +1,55 @@
+// Stand-in for WPFMediaKit (DirectShow video controls for WPF). Not the real library: the element
+// shows no picture, because no capture device delivers frames here.
+
+using System.Windows.Controls;
+using DirectShowLib;
+using WPFMediaKit.DirectShow.MediaPlayers;
+
+namespace WPFMediaKit.DirectShow.Controls
+{
+    /// <summary>
+    /// Shows the video of a capture device. It is an Image, so Stretch and rendering work as for
+    /// any image; it stays empty while no frame has arrived.
+    /// </summary>
+    public class VideoCaptureElement : Image
+    {
+        private readonly VideoCapturePlayer player = new VideoCapturePlayer();
+
+        /// <summary>
+        /// The device to capture from, or null for none.
+        /// </summary>
+        public DsDevice VideoCaptureDevice
+        {
+            get
+            {
+                return player.VideoCaptureDevice;
+            }
+            set
+            {
+                player.VideoCaptureDevice = value;
+            }
+        }
+
+        /// <summary>
+        /// The width of the captured frames in pixels; 0 while no frame has arrived.
+        /// </summary>
+        public int NaturalVideoWidth
+        {
+            get
+            {
+                return player.NaturalVideoWidth;
+            }
+        }
+
+        /// <summary>
+        /// The height of the captured frames in pixels; 0 while no frame has arrived.
+        /// </summary>
+        public int NaturalVideoHeight
+        {
+            get
+            {
+                return player.NaturalVideoHeight;
+            }
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+
+namespace RalriRix.Tests
+{
+    /// <summary>
+    /// Does what WPF's Application does at start, so that AppInfo's pack:// sound URIs parse.
+    /// </summary>
+    static class TestEnvironment
+    {
+        private static readonly object initLock = new object();
+        private static bool initialized;
+
+        public static void Init()
+        {
+            lock (initLock)
+            {
+                if (initialized)
+                    return;
+                if (!UriParser.IsKnownScheme("pack"))
+                    UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
+                initialized = true;
+            }
+        }
+    }
+}
