@@ -1,4 +1,8 @@
 using System;
+using Xunit;
+
+// AppInfo and the models are process-wide singletons, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RalriRix.Tests
 {
