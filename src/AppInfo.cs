@@ -44,7 +44,7 @@ namespace RalriRix
             Ringtones = 0x02,
         }
 
-        private ToPlay soundsToPlay;
+        private ToPlay soundsToPlay = ToPlay.Notifications | ToPlay.Ringtones;
         private SolidColorBrush outgoingMessageBackgroundBrush;
         private SolidColorBrush outgoingMessageForegroundBrush;
         private string signature = "";

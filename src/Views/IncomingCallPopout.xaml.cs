@@ -25,6 +25,8 @@ namespace RalriRix.Views
 
         private void MuteButton_Click(object sender, RoutedEventArgs e)
         {
+            ActiveCall call = MessagingViewModel.Instance.CurrentCall.ActiveCall;
+            call.MicrophoneMuted = !call.MicrophoneMuted;
         }
 
         private void KeypadButton_Click(object sender, RoutedEventArgs e)

@@ -80,6 +80,10 @@ namespace RalriRix.Views
 
         private void NotificationWindow_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            // A toast leaves when its grid is hidden after a few seconds, not when it is shown.
+            if ((bool)e.NewValue)
+                return;
+
             Grid element = sender as Grid;
 
             // Looks up the item by ID, so this yields null once it has left Notifications;
