@@ -245,7 +245,7 @@ namespace RalriRix.ViewModels
             if (recipients.Count == 1)
             {
                 var c = recipients.First();
-                if ((conv = c.Conversation) == null)
+                if ((conv = await Models.Conversations.Instance.Get(c.ContactValue)) == null)
                 {
                     conv = new Conversation(c.ContactValue, c.ContactType);
                     await Models.Conversations.Instance.Add(conv);
@@ -472,6 +472,7 @@ namespace RalriRix.ViewModels
         {
             Message msg = item.Message;
             msg.Timestamp = DateTime.UtcNow;
+            lock (messagesLock) Messages.Remove(item);
             SendMessage(msg);
         }
         #endregion
@@ -543,6 +544,7 @@ namespace RalriRix.ViewModels
             }
             else
             {
+                msg.SendFailed = false;
                 // The ID changes here, and the view model still sits under the old key until
                 // RefreshKey below.
                 msg.ID = newID;
