@@ -47,6 +47,7 @@ namespace RalriRix.API
                     AppInfo.Instance.SessionID = json.id;
                     AppInfo.Instance.Username = json.username;
                     AppInfo.Instance.Save();
+                    OnLogin("normal", new EventArgs());
 
                     return SessionStatus.Normal;
                 case HttpStatusCode.NotFound:
@@ -83,6 +84,7 @@ namespace RalriRix.API
                     AppInfo.Instance.SessionID = json.id;
                     AppInfo.Instance.Username = json.username;
                     AppInfo.Instance.Save();
+                    OnLogin("facebook", new EventArgs());
                     return SessionStatus.Normal;
                 case HttpStatusCode.NotFound:
                     return SessionStatus.InvalidUsername;

@@ -255,7 +255,7 @@ namespace RalriRix.API
 
             // The group ID is assigned by the server and read from the response. It is raised to
             // listeners before being returned to the caller.
-            OnGroupCreated(data.contact_value, new EventArgs());
+            OnGroupCreated((string)data.contact_value, new EventArgs());
             return data.contact_value;
         }
 
