@@ -20,6 +20,8 @@ namespace RalriRix.Tests
             {
                 if (initialized)
                     return;
+                // AppInfo.Save writes to the isolated storage under the data folder: keep it apart.
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "RalriRix.Tests"));
                 if (!UriParser.IsKnownScheme("pack"))
                     UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
                 initialized = true;

@@ -1,0 +1,44 @@
+using RalriRix.API;
+using RalriRix.Models;
+using RalriRix.ViewModels;
+using Xunit;
+
+namespace RalriRix.Tests
+{
+    public class ConversationViewModelTests
+    {
+        public ConversationViewModelTests()
+        {
+            TestEnvironment.Init();
+        }
+
+        private static ConversationViewModel Group(string name)
+        {
+            return new ConversationViewModel(new Conversation("group3", ContactType.CONTACT_TYPE_GROUP))
+            {
+                Contact = new Contact("group3", ContactType.CONTACT_TYPE_GROUP) { Name = name }
+            };
+        }
+
+        [Theory]
+        [InlineData("Book club", true)]
+        [InlineData(" ", false)]
+        [InlineData(null, false)]
+        public void CheckEditsValidNeedsANonBlankName(string editingName, bool expected)
+        {
+            ConversationViewModel conversation = Group("Team");
+            conversation.EditingName = editingName;
+            conversation.CheckEditsValid();
+            Assert.Equal(expected, conversation.EditsValid);
+        }
+
+        [Fact]
+        public void EditingStartsFromTheContactsNameAndChecksIt()
+        {
+            ConversationViewModel conversation = Group("Team");
+            conversation.Editing = true;
+            Assert.Equal("Team", conversation.EditingName);
+            Assert.True(conversation.EditsValid);
+        }
+    }
+}
