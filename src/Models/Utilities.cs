@@ -199,9 +199,9 @@ namespace RalriRix.Models
                 contactValue = contactValue.Substring(0, atSignIndex + 1) + contactValue.Substring(atSignIndex + 1).ToLower(); 
                 // Addresses on the service's own hosts are cut down to the local part. The domain
                 // is already lower case when compared.
-                if (contactValue.EndsWith(AppInfo.Instance.testHost)
-                    || contactValue.EndsWith(AppInfo.Instance.stageHost)
-                    || contactValue.EndsWith(AppInfo.Instance.prodHost))
+                if (contactValue.EndsWith("@" + AppInfo.Instance.testHost)
+                    || contactValue.EndsWith("@" + AppInfo.Instance.stageHost)
+                    || contactValue.EndsWith("@" + AppInfo.Instance.prodHost))
                 {
                     return contactValue.Substring(0, atSignIndex);
                 }

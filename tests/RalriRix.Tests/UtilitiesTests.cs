@@ -18,6 +18,7 @@ namespace RalriRix.Tests
         [InlineData("(1)", "(1)")]                           // not a viable number: left as is
         [InlineData("Bob@Example.COM", "Bob@example.com")]   // the domain lower-cased
         [InlineData("Bob@MESSAGING-SERVICE.example", "Bob")] // the service's own host: the local part
+        [InlineData("x@Othermessaging-service.example", "x@othermessaging-service.example")] // a host that only ends alike
         [InlineData(" Alice ", "alice")]                     // other values lower-cased
         public void NormalizeContactValue(string value, string expected)
         {
