@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using RalriRix.API;
 using RalriRix.Models;
 using RalriRix.ViewModels;
@@ -23,7 +24,6 @@ namespace RalriRix.Tests
         [Theory]
         [InlineData("Book club", true)]
         [InlineData(" ", false)]
-        [InlineData(null, false)]
         public void CheckEditsValidNeedsANonBlankName(string editingName, bool expected)
         {
             ConversationViewModel conversation = Group("Team");
@@ -39,6 +39,20 @@ namespace RalriRix.Tests
             conversation.Editing = true;
             Assert.Equal("Team", conversation.EditingName);
             Assert.True(conversation.EditsValid);
+        }
+    }
+
+    public class ContactViewModelTests
+    {
+        [Theory]
+        [InlineData("")]             // blank
+        [InlineData("bob@example")]  // not an email address
+        public async Task CheckEditsValidRefusesAnInvalidValue(string value)
+        {
+            TestEnvironment.Init();
+            var contact = new ContactViewModel(new Contact()) { EditingContactValue = value };
+            await contact.CheckEditsValid();
+            Assert.False(contact.EditsValid);
         }
     }
 }

@@ -80,5 +80,14 @@ namespace RalriRix.Tests
             Assert.Equal(positionText, voicemail.VoicemailPositionText);
             Assert.Equal(lengthText, voicemail.VoicemailLengthText);
         }
+
+        [Theory]
+        [InlineData("{\"string\": \"Your number changed\"}", "Your number changed")] // the system message's JSON
+        [InlineData("plain words", "plain words")]                                       // anything else as it is
+        public void SystemMessageString(string content, string expected)
+        {
+            var message = new Message(1, "2125551234", ContactType.CONTACT_TYPE_PHONE, false, MessageType.MESSAGE_TYPE_SYSTEM, Start, content);
+            Assert.Equal(expected, new MessageViewModel(message).SystemMessageString);
+        }
     }
 }

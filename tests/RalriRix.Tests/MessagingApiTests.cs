@@ -49,6 +49,23 @@ namespace RalriRix.Tests
         }
 
         [Fact]
+        public async Task DownloadImagePointsTheMessageAtALocalCopy()
+        {
+            SignIn();
+            var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0x00, 0x02 };
+            var path = Path.GetTempFileName();
+            File.WriteAllBytes(path, png);
+            long id = await Messaging.Send(Outgoing(MessageType.MESSAGE_TYPE_IMAGE, "6465550100", path));
+            File.Delete(path);
+            var message = Outgoing(MessageType.MESSAGE_TYPE_IMAGE, "6465550100", svc.Store.Messages.Single(m => m.Id == id).Text, id);
+
+            await Messaging.DownloadImage(message);
+
+            Assert.StartsWith(Path.Combine(AppInfo.Instance.AppDataFolder, "Images"), message.Content);
+            Assert.Equal(png, File.ReadAllBytes(message.Content));
+        }
+
+        [Fact]
         public async Task DeleteMessageRemovesIt()
         {
             var user = SignIn();

@@ -20,8 +20,11 @@ namespace RalriRix.Tests
             {
                 if (initialized)
                     return;
-                // AppInfo.Save writes to the isolated storage under the data folder: keep it apart.
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "RalriRix.Tests"));
+                // AppInfo.Save writes to the isolated storage under the data folder, and downloads go
+                // to AppInfo.AppDataFolder under the config folder: keep both apart.
+                string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "RalriRix.Tests");
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
                 if (!UriParser.IsKnownScheme("pack"))
                     UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
                 initialized = true;
