@@ -386,7 +386,7 @@ namespace RalriRix.Analytics
                     case API.MessageType.MESSAGE_TYPE_SYSTEM:
                         label = "system";
                         break;
-                    case API.MessageType.MESSAGE_TYPE_VIDEO:
+                    case API.MessageType.MESSAGE_TYPE_VOICEMAIL:
                         label = "voicemail";
                         break;
                     default:
