@@ -1,20 +1,9 @@
-using System.ComponentModel;
-
 namespace RalriRix.ViewModels
 {
-    public class ViewModelBase : INotifyPropertyChanged, INotifyPropertyChanging
+    /// <summary>
+    /// The view models' base: change notifications as the models have them.
+    /// </summary>
+    public class ViewModelBase : Models.ModelBase
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-        public event PropertyChangingEventHandler PropertyChanging;
-
-        protected void NotifyPropertyChanged(string propertyName)
-        {
-            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
-
-        protected void NotifyPropertyChanging(string propertyName)
-        {
-            this.PropertyChanging?.Invoke(this, new PropertyChangingEventArgs(propertyName));
-        }
     }
 }
