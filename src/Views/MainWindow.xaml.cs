@@ -213,7 +213,12 @@ namespace RalriRix.Views
                 TabsListBox.SelectedIndex = 0;
 
                 var toastHandler = Models.ToastNotifications.Instance;
-                toastHandler.SetBrowser(PushBrowser);
+                // Loaded runs again after each sign-in: the page is then only reloaded, so it subscribes
+                // once, to the new session's channel.
+                if (PushBrowser.Source == null)
+                    toastHandler.SetBrowser(PushBrowser);
+                else
+                    PushBrowser.Navigate(PushBrowser.Source);
                 await Attempt(async () => await MessagingViewModel.Instance.InitialLoad());
                 Models.BackgroundUpdate.Start();
 
