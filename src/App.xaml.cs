@@ -43,6 +43,8 @@ namespace RalriRix {
 
             // The lines above are executed before the App.xaml resource.
             Current.Resources.BeginInit();
+            Current.Resources["OutgoingMessageBackgroundBrush"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x21, 0x96, 0xF3));
+            Current.Resources["OutgoingMessageForegroundBrush"] = System.Windows.Media.Brushes.White;
 
             // Load app info from disk.
             AppInfo.Instance.Load();

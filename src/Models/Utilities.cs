@@ -21,6 +21,7 @@ namespace RalriRix.Models
         {
             using (RalriRixDataContext dc = new RalriRixDataContext(true))
             {
+                dc.Calls.DeleteAllOnSubmit(dc.Calls);
                 dc.Clear();
             }
         }

@@ -21,6 +21,9 @@ namespace RalriRix.Views
         {
             Loaded += FacebookLogin_Loaded;
             InitializeComponent();
+            // Attached once here: Loaded runs on every visit to the page.
+            FacebookLoginBrowser.Navigated += WebBrowser_Navigated;
+            FacebookLoginBrowser.MessageHook += HandleMessage;
         }
 
         private void FacebookLogin_Loaded(object sender, RoutedEventArgs e)
@@ -38,12 +41,7 @@ namespace RalriRix.Views
             // earlier session, so the login prompt is shown for the account the user chooses.
             string expireCookie = String.Format("c_user=; expires={0:R}; path=/; domain=.facebook.com", DateTime.UtcNow.AddDays(-1).ToString("R"));
             Application.SetCookie(new Uri("https://www.facebook.com"), expireCookie);
-            FacebookLoginBrowser.Navigated += WebBrowser_Navigated;
             FacebookLoginBrowser.Navigate(facebookClient.GetLoginUrl(parameters));
-
-            // The hook is attached after navigation starts, so it only takes effect once the page
-            // has loaded.
-            FacebookLoginBrowser.MessageHook += HandleMessage;
         }
 
         private async void WebBrowser_Navigated(object sender, NavigationEventArgs e)
@@ -134,13 +132,14 @@ namespace RalriRix.Views
         }
 
         /// <summary>
-        /// While this hook sees the message numbered by the constant below, it marks the message as
+        /// When the mouse's back button is pressed inside the browser, this hook marks the message as
         /// handled and navigates back off the page.
         /// </summary>
         private IntPtr HandleMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref Boolean handled)
         {
-            const int MOUSEACTIVATE = 0x0210;
-            if (msg == MOUSEACTIVATE)
+            const int PARENTNOTIFY = 0x0210;
+            const int XBUTTONDOWN = 0x020B;
+            if (msg == PARENTNOTIFY && (wParam.ToInt64() & 0xFFFF) == XBUTTONDOWN)
             {
                 handled = true;
                 NavigationService.GoBack();

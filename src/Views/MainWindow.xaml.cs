@@ -115,6 +115,7 @@ namespace RalriRix.Views
                 {
                     Hide();
                     e.Cancel = true;
+                    UserClosedWindow = true;
                 }
                 else
                 {
@@ -126,7 +127,8 @@ namespace RalriRix.Views
         /// <summary>
         /// Runs f until it completes, waiting one second between tries. An HttpRequestException
         /// shows the no-connection banner once and retries with no limit. Any other exception is
-        /// rethrown when a session exists, but is swallowed and retried when SessionID is null.
+        /// rethrown when a session exists. Once SessionID is null (a 401 clears it), it stops trying
+        /// and hides the banner it showed.
         /// </summary>
         private async Task Attempt(Func<Task> f)
         {
@@ -160,6 +162,17 @@ namespace RalriRix.Views
                     else if (AppInfo.Instance.SessionID != null)
                     {
                         throw;
+                    }
+
+                    // Without a session no try can succeed: the caller goes on to the sign-in window.
+                    if (AppInfo.Instance.SessionID == null)
+                    {
+                        if (noConnectionShown)
+                        {
+                            NoConnectionPane.Visibility = Visibility.Hidden;
+                        }
+
+                        return;
                     }
                 }
 
@@ -401,6 +414,7 @@ namespace RalriRix.Views
             MessagingViewModel.Instance.Calls.Clear();
             MessagingViewModel.Instance.Conversations.Clear();
             RalriRix.ViewModels.ContactsViewModel.Instance.Contacts.Clear();
+            Models.Conversations.Instance.UnreadConversations = 0;
         }
 
         private void ClearInfo_Click(object sender, RoutedEventArgs e)
