@@ -73,7 +73,11 @@ namespace RalriRix.API
                 Contact cachedContact = await Contacts.Instance.Get(model.ContactValue);
                 if (cachedContact != null)
                 {
-                    await Contacts.Instance.SetName(model.ContactValue, model.Name);
+                    // A blank name from the service keeps the stored one.
+                    if (!string.IsNullOrEmpty((string)contact.name))
+                    {
+                        await Contacts.Instance.SetName(model.ContactValue, model.Name);
+                    }
                 }
                 else
                 {

@@ -62,6 +62,7 @@ namespace RalriRix.Models
             List<Message> added = new List<Message>();
             List<Message> updated = new List<Message>();
             Dictionary<string, Contact> contacts = new Dictionary<string, Contact>();
+            Dictionary<string, Conversation> conversations = new Dictionary<string, Conversation>();
 
             await Task.Run(async () =>
             {
@@ -104,23 +105,26 @@ namespace RalriRix.Models
                             contacts.Add(addedContact.ContactValue, addedContact);
                         }
 
+                        // A sender with no stored conversation (a new one, or one whose conversation
+                        // was deleted) gets one, stored after this context.
+                        var conversation = c.Conversations.SingleOrDefault(c1 => c1.ContactValue == currentMsg.ContactValue);
+                        if (conversation == null && !conversations.TryGetValue(currentMsg.ContactValue, out conversation))
+                        {
+                            conversation = new Conversation(currentMsg.ContactValue, currentMsg.ContactType);
+                            conversations.Add(conversation.ContactValue, conversation);
+                        }
+
                         // Read status comes from the incoming message, so an update that is still
                         // unread counts again; only a conversation at 0 adds one to the unread
                         // conversation total.
                         if (!m.Read)
                         {
-                            // A conversation that does not exist yet is not created here, so its
-                            // unread count is not raised.
-                            var conversation = c.Conversations.SingleOrDefault(c1 => c1.ContactValue == currentMsg.ContactValue);
-                            if (conversation != null)
+                            if (conversation.UnreadCount == 0)
                             {
-                                if (conversation.UnreadCount == 0)
-                                {
-                                    Conversations.Instance.UnreadConversations += 1;
-                                }
-
-                                conversation.UnreadCount += 1;
+                                Conversations.Instance.UnreadConversations += 1;
                             }
+
+                            conversation.UnreadCount += 1;
                         }
 
                         if (m.Type == MessageType.MESSAGE_TYPE_VOICEMAIL)
@@ -158,6 +162,11 @@ namespace RalriRix.Models
 
             // Saved after the database context is closed and outside the background task, so a
             // failed contact save does not undo the message changes.
+            if (conversations.Count > 0)
+            {
+                await Conversations.Instance.Add(conversations.Values);
+            }
+
             if (contacts.Count > 0)
             {
                 await Contacts.Instance.Add(contacts.Values);

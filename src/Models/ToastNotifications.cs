@@ -121,11 +121,14 @@ namespace RalriRix.Models
                 await API.Messaging.Refresh();
             });
 
-            this.BindToEvent("alert", data =>
+            this.BindToEvent("alert", async data =>
             {
                 dynamic obj = JsonConvert.DeserializeObject(data);
                 string title = (string)obj.title;
                 string message = (string)obj.message;
+
+                // An alert belongs to no conversation: its title stands where a contact's name does.
+                await AddNotification(new Views.Notification(new Contact() { Name = title }, message));
             });
         }
 

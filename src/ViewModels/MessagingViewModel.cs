@@ -544,6 +544,15 @@ namespace RalriRix.ViewModels
             }
             else
             {
+                if (msg.SendFailed)
+                {
+                    // A resend: the failed copy stored under the filler ID gives way to the sent one.
+                    using (var db = new RalriRixDataContext(trackWrites: true))
+                    {
+                        db.Messages.DeleteAllOnSubmit(db.Messages.Where(m => m.ID == oldID));
+                        db.SubmitChanges();
+                    }
+                }
                 msg.SendFailed = false;
                 // The ID changes here, and the view model still sits under the old key until
                 // RefreshKey below.
@@ -564,8 +573,8 @@ namespace RalriRix.ViewModels
                 }
             }
 
-            // Change message key
-            this.Messages.RefreshKey(oldID);
+            // Change message key, unless the thread was switched or the bubble deleted meanwhile
+            if (this.Messages.ContainsKey(oldID)) this.Messages.RefreshKey(oldID);
 
             // Add this as a new local message, representing the copy returned from the server
             await Models.Messages.Instance.Add(msg, false);
@@ -634,7 +643,7 @@ namespace RalriRix.ViewModels
         /// <summary>
         /// Loads the page older than the first item in the thread. Stored messages and calls are
         /// used when this contact is open and the store has any. Otherwise the page is fetched from
-        /// the server. The return value counts only messages, not calls.
+        /// the server. The return value counts the messages and calls of the page.
         /// </summary>
         public async Task<int> LoadOlderMessages(string contactValue)
         {
@@ -645,6 +654,13 @@ namespace RalriRix.ViewModels
             List<MyCall> oldCalls = Conversation.GetCalls(contactValue, limit, start);
             Message oldestMessageInConv = oldMessages.LastOrDefault();
             MyCall oldestCallInConv = oldCalls.LastOrDefault();
+            // A full list may go on further back, so both lists stop at the later of the full
+            // lists' oldest items, and the next page starts where this one ends.
+            DateTime cutoff = DateTime.MinValue;
+            if (oldMessages.Count == limit) cutoff = oldestMessageInConv.Timestamp;
+            if (oldCalls.Count == limit && oldestCallInConv.Timestamp > cutoff) cutoff = oldestCallInConv.Timestamp;
+            oldMessages.RemoveAll(m => m.Timestamp < cutoff);
+            oldCalls.RemoveAll(c => c.Timestamp < cutoff);
 
             // Add messages from DB to current messages
             if (CurrentContact != null && CurrentContact.ContactValue == contactValue)
@@ -676,7 +692,7 @@ namespace RalriRix.ViewModels
                         }
                     }
 
-                    return oldMessages.Count;
+                    return oldMessages.Count + oldCalls.Count;
                 }
             }
 

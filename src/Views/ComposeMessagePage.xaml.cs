@@ -161,14 +161,15 @@ namespace RalriRix.Views
 
         async void CurrentRecipient_LostFocus(object sender, RoutedEventArgs e)
         {
-            await EnterRecipient();
+            // Leaving the box only enters a typed recipient; it never composes.
+            if (CurrentRecipient.Text.Trim() != "") await EnterRecipient();
         }
 
         async Task EnterRecipient()
         {
             string recipient = CurrentRecipient.Text.Trim();
-            // An empty box makes Enter, or leaving the field, act as a Compose click. With no
-            // recipients the Click handler returns at once.
+            // An empty box makes Enter act as a Compose click. With no recipients the Click
+            // handler returns at once.
             if(recipient == "")
             {
                 ComposeButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

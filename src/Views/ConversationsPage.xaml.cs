@@ -71,10 +71,8 @@ namespace RalriRix.Views
                 view.Filter = (c) =>
                 {
                     var conversation = (ConversationViewModel)c;
-                    // Only the contact value is lowercased before matching; the name match keeps
-                    // the case of both sides.
                     return conversation.ContactValue.ToLower().Contains(ViewModel.ConversationSearchFilter) ||
-                    conversation.Contact.Name.Contains(ViewModel.ConversationSearchFilter);
+                    conversation.Contact.Name.ToLower().Contains(ViewModel.ConversationSearchFilter);
                 };
                 // Restarting this timer on every keystroke debounces the filter, so the view
                 // refreshes once, 200 ms after typing stops.

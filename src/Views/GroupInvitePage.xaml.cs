@@ -34,6 +34,7 @@ namespace RalriRix.Views {
                 Recipients.MaxWidth = e.NewSize.Width - 150;
             };
             recipients = new ObservableCollection<Contact>();
+            contactList = new List<Contact>();
             recipients.CollectionChanged += (o, args) => {
                 InviteButton.IsEnabled = recipients.Count > 0;
             };
@@ -41,9 +42,12 @@ namespace RalriRix.Views {
         }
 
         void GroupInvitePage_Loaded(object sender, RoutedEventArgs e) {
-            contactList = Contacts.Instance.List()
-                .Where(c => c.ContactType != ContactType.CONTACT_TYPE_GROUP && c.ContactValue != AppInfo.Instance.SelfContact.ContactValue && c.ContactValue != AppInfo.Instance.Username)
-                .ToList();
+            // Each visit starts with no recipients and the current contacts; the list's view reads
+            // them again on the search timer's next tick.
+            recipients.Clear();
+            contactList.Clear();
+            contactList.AddRange(Contacts.Instance.List()
+                .Where(c => c.ContactType != ContactType.CONTACT_TYPE_GROUP && c.ContactValue != AppInfo.Instance.SelfContact.ContactValue && c.ContactValue != AppInfo.Instance.Username));
             if (CurrentGroup == null) {
                 throw new ArgumentException("Current group conversation not set");
             }

@@ -100,6 +100,11 @@ namespace RalriRix.Views
             }
 
             string number = ((Notification)(sender as FrameworkElement).Tag).Contact.ContactValue;
+            // An alert has no contact value and no conversation to open.
+            if (number == "")
+            {
+                return;
+            }
 
             await RalriRix.ViewModels.MessagingViewModel.Instance.ShowConversation(number);
         }
