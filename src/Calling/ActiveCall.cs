@@ -25,8 +25,6 @@ namespace RalriRix.Calling
         private AudioMediaPlayer ringbackPlayer;
         private AudioMedia ringbackPlayerMedia;
 
-        private static long CurrentID = -1;
-
         private long id;
         /// <summary>
         /// The id of the call in the database.
@@ -237,25 +235,6 @@ namespace RalriRix.Calling
         /// <param name="call_id">The PJSIP call id.</param>
         public ActiveCall(Account acc, Contact remote, bool isOutgoing, int call_id = -1) : base(acc, call_id)
         {
-            // -1 means the next ID has not been loaded yet. The first call in the process reads
-            // the Calls table once, and later calls only count up. For example, if the largest
-            // stored ID is 41, this call gets 42 and the next one gets 43. An empty table starts
-            // at 0.
-            if (CurrentID == -1)
-            {
-                using (RalriRixDataContext db = new RalriRixDataContext(true))
-                {
-                    if (db.Calls.Count() == 0)
-                    {
-                        CurrentID = 0;
-                    }
-                    else
-                    {
-                        CurrentID = db.Calls.Max(c => c.ID) + 1;
-                    }
-                }
-            }
-            ID = CurrentID++;
             // New calls are marked free by default.
             FreeCall = true;
 

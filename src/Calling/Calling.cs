@@ -141,7 +141,10 @@ namespace RalriRix.Calling
 
             call.makeCall(dest, opParam);
             // Add this call to the list
-            await Models.Calls.Instance.Add(new Models.MyCall(call));
+            var stored = new Models.MyCall(call);
+            await Models.Calls.Instance.Add(stored);
+            // The database gave the stored call its ID; the duration is saved under it on disconnect.
+            call.ID = stored.ID;
 
             // Listeners are told only after the call is stored in the call list.
             CallMade(call);

@@ -185,8 +185,6 @@ namespace RalriRix.Models
             }
         }
 
-        private static long currentID = -1;
-
         private bool isOutgoing;
 
         [Column]
@@ -369,22 +367,6 @@ namespace RalriRix.Models
 
         public MyCall(ActiveCall call)
         {
-            // Ids are handed out in memory by a static counter that all instances share. The first
-            // construction reads the highest stored ID and starts one above it. On an empty table
-            // the counter goes from -1 to 0.
-            if (currentID == -1)
-            {
-                using (var dataContext = new RalriRixDataContext(true))
-                {
-                    if (dataContext.Calls.Count() != 0)
-                    {
-                        currentID = dataContext.Calls.Max(c => c.ID);
-                    }
-                }
-                currentID++;
-            }
-            // Post-increment, so the next constructed call gets the following number.
-            this.id = currentID++;
             this.isOutgoing = call.IsOutgoing;
             this.contactValue = call.Remote.ContactValue;
             this.contactType = call.Remote.ContactType;
