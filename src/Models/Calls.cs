@@ -218,9 +218,10 @@ namespace RalriRix.Models
                     // Duration has no column of its own. It is rebuilt only here, so it follows
                     // DurationSeconds whenever that value changes.
                     Duration = new TimeSpan(0, 0, value);
-                    // Reads freeCall as it stands at this moment, and the duration field that was
-                    // set on the line above. A free call costs 0. Otherwise the cost is the whole
-                    // minutes plus one: 0 s gives 1, 59 s gives 1, 60 s gives 2 and 125 s gives 3.
+                    // Reads freeCall, and the duration field that was set on the line above; the
+                    // FreeCall setter computes it again, so either may be set first. A free call
+                    // costs 0. Otherwise the cost is the whole minutes plus one: 0 s gives 1, 59 s
+                    // gives 1, 60 s gives 2 and 125 s gives 3.
                     CreditsUsed = freeCall ? 0 : (int)duration.TotalMinutes + 1;
                 }
             }
@@ -308,6 +309,7 @@ namespace RalriRix.Models
                     NotifyPropertyChanging("FreeCall");
                     freeCall = value;
                     NotifyPropertyChanged("FreeCall");
+                    CreditsUsed = freeCall ? 0 : (int)duration.TotalMinutes + 1;
                 }
             }
         }

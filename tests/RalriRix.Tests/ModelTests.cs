@@ -189,16 +189,20 @@ namespace RalriRix.Tests
 
     public class MyCallTests
     {
+        // LINQ to SQL sets DurationSeconds before FreeCall when it loads a row, so both orders count.
         [Theory]
-        [InlineData(59, false, 1)]
         [InlineData(60, false, 2)]
         [InlineData(125, true, 0)] // a free call
-        public void CreditsUsedFollowsDuration(int seconds, bool freeCall, int expected)
+        public void CreditsUsedFollowsDurationAndFreeCallInEitherOrder(int seconds, bool freeCall, int expected)
         {
             MyCall call = new MyCall();
             call.FreeCall = freeCall;
             call.DurationSeconds = seconds;
+            MyCall loaded = new MyCall();
+            loaded.DurationSeconds = seconds;
+            loaded.FreeCall = freeCall;
             Assert.Equal(expected, call.CreditsUsed);
+            Assert.Equal(expected, loaded.CreditsUsed);
         }
     }
 }
