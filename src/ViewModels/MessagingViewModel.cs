@@ -816,15 +816,15 @@ namespace RalriRix.ViewModels
                                 else mvm.Next = Messages.ElementAtOrDefault(index + 1);
                             }
                         }
-                        foreach (var call in newCallsToAdd)
+                    }
+                    foreach (var call in newCallsToAdd)
+                    {
+                        var mvm = new MessageViewModel(call) { Contact = call.Contact };
+                        int index;
+                        lock (callsLock)
                         {
-                            var mvm = new MessageViewModel(call) { Contact = call.Contact };
-                            int index;
-                            lock (callsLock)
-                            {
-                                index = GetReverseSortedIndex(Calls, mv => mv.Timestamp, mvm);
-                                Calls.Insert(index, mvm);
-                            }
+                            index = GetReverseSortedIndex(Calls, mv => mv.Timestamp, mvm);
+                            Calls.Insert(index, mvm);
                         }
                     }
                     foreach (var cvmContact in newLatestAdded)
@@ -860,11 +860,11 @@ namespace RalriRix.ViewModels
                             var prev = Messages.ElementAtOrDefault(Messages.IndexOf(old) - 1);
                             if (prev != null) prev.Next = old.Next;
                             lock (messagesLock) Messages.Remove(old);
-                            if (IsCallHistoryMessage(msg))
-                            {
-                                old = Calls[msg.ID];
-                                if (old != null) lock (callsLock) Calls.Remove(old);
-                            }
+                        }
+                        if (IsCallHistoryMessage(msg))
+                        {
+                            var oldCall = Calls[msg.ID];
+                            if (oldCall != null) lock (callsLock) Calls.Remove(oldCall);
                         }
                     }
                 }
@@ -1165,9 +1165,8 @@ namespace RalriRix.ViewModels
         }
 
         /// <summary>
-        /// Fills the conversation list newest first and builds the call history. Call-history
-        /// messages come before calls in the concatenation, CallLoadLimit is applied to that
-        /// combined sequence, and only then is it sorted newest first.
+        /// Fills the conversation list newest first and builds the call history: call-history
+        /// messages and calls together, sorted newest first, and then cut to CallLoadLimit.
         /// </summary>
         public async Task Initialize()
         {
@@ -1182,8 +1181,8 @@ namespace RalriRix.ViewModels
             // Calls
             IEnumerable<MessageViewModel> calls = Models.Calls.Instance.List().Select(c => new MessageViewModel(c) { Contact = c.Contact });
 
-            // Add messages and calls in chronological order
-            foreach (var msg in messageHistory.Concat(calls).Take(AppInfo.Instance.CallLoadLimit).OrderByDescending(mvm => mvm.Timestamp))
+            // Add messages and calls newest first
+            foreach (var msg in messageHistory.Concat(calls).OrderByDescending(mvm => mvm.Timestamp).Take(AppInfo.Instance.CallLoadLimit))
                 Calls.Add(msg);
         }
         #endregion
