@@ -155,8 +155,8 @@ namespace RalriRix.Views
         }
 
         /// <summary>
-        /// Finds or adds the contact for the normalized value, then opens its conversation. The
-        /// lookup into Conversations uses the normalized value, not the raw one.
+        /// Finds or adds the contact for the normalized value, makes its conversation again when
+        /// it was deleted, then opens it.
         /// </summary>
         private async Task<Conversation> makeConversation(string contactValue)
         {
@@ -170,7 +170,7 @@ namespace RalriRix.Views
                 await RalriRix.Models.Contacts.Instance.Add(c);
             }
 
-            ConversationViewModel vm = MessagingViewModel.Instance.Conversations[contactValue];
+            ConversationViewModel vm = await MessagingViewModel.Instance.NewConversation(new System.Collections.Generic.List<Contact> { c });
             await MessagingViewModel.Instance.ShowConversation(contactValue);
 
             return vm.Conversation;
