@@ -75,6 +75,8 @@ namespace RalriRix.API {
 				OnUnauthorized();
 			}
 			
+			response.EnsureSuccessStatusCode();
+
 			return response;
 		}
 

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Resources;
 
 namespace RalriRix.Resources
@@ -23,16 +22,14 @@ namespace RalriRix.Resources
             }
         }
 
-        internal static CultureInfo Culture { get; set; }
-
         internal static string Yesterday
         {
-            get { return ResourceManager.GetString("Yesterday", Culture); }
+            get { return ResourceManager.GetString("Yesterday"); }
         }
 
         internal static string DefaultGroupName
         {
-            get { return ResourceManager.GetString("DefaultGroupName", Culture); }
+            get { return ResourceManager.GetString("DefaultGroupName"); }
         }
     }
 }

@@ -5,8 +5,8 @@ using RalriRix.Models;
 namespace RalriRix.ViewModels
 {
     /// <summary>
-    /// One entry of the conversation list: the conversation, its contact, its latest message and
-    /// call, and the rename editor.
+    /// One entry of the conversation list: the conversation, its contact, its latest message, the
+    /// time of its latest message or call, and the rename editor.
     /// </summary>
     public class ConversationViewModel : ViewModelBase
     {
@@ -48,18 +48,6 @@ namespace RalriRix.ViewModels
                 NotifyPropertyChanging("LatestMessage");
                 latestMessage = value;
                 NotifyPropertyChanged("LatestMessage");
-            }
-        }
-
-        private MyCall latestCall;
-        public MyCall LatestCall
-        {
-            get { return latestCall; }
-            private set
-            {
-                NotifyPropertyChanging("LatestCall");
-                latestCall = value;
-                NotifyPropertyChanged("LatestCall");
             }
         }
 
@@ -144,18 +132,18 @@ namespace RalriRix.ViewModels
         }
 
         /// <summary>
-        /// Reloads the conversation row, its contact and its latest message and call from the
-        /// store.
+        /// Reloads the conversation row, its contact, its latest message and the time of its
+        /// latest message or call from the store.
         /// </summary>
         public async Task RefreshConversation()
         {
             Conversation = await Conversations.Instance.Get(ContactValue) ?? Conversation;
             Contact = await Task.Run(() => Conversation.Contact);
             LatestMessage = await Conversations.Instance.GetLatestMessage(Conversation);
-            LatestCall = await Conversations.Instance.GetLatestCall(Conversation);
+            MyCall latestCall = await Conversations.Instance.GetLatestCall(Conversation);
 
             DateTime messageTime = LatestMessage != null ? LatestMessage.Timestamp : DateTime.MinValue;
-            DateTime callTime = LatestCall != null ? LatestCall.Timestamp : DateTime.MinValue;
+            DateTime callTime = latestCall != null ? latestCall.Timestamp : DateTime.MinValue;
             LatestMessageTime = messageTime > callTime ? messageTime : callTime;
         }
 

@@ -216,9 +216,13 @@ namespace RalriRix.Views
                 // Loaded runs again after each sign-in: the page is then only reloaded, so it subscribes
                 // once, to the new session's channel.
                 if (PushBrowser.Source == null)
+                {
                     toastHandler.SetBrowser(PushBrowser);
+                }
                 else
+                {
                     PushBrowser.Navigate(PushBrowser.Source);
+                }
                 await Attempt(async () => await MessagingViewModel.Instance.InitialLoad());
                 Models.BackgroundUpdate.Start();
 

@@ -82,7 +82,9 @@ namespace RalriRix.Views
         {
             // A toast leaves when its grid is hidden after a few seconds, not when it is shown.
             if ((bool)e.NewValue)
+            {
                 return;
+            }
 
             Grid element = sender as Grid;
 
