@@ -33,11 +33,7 @@ namespace Facebook
         /// </summary>
         public Uri GetLoginUrl(object parameters)
         {
-            IDictionary<string, object> entries = parameters as IDictionary<string, object>;
-            if (entries == null)
-            {
-                throw new ArgumentException("The parameters must be a dictionary such as an ExpandoObject.", nameof(parameters));
-            }
+            IDictionary<string, object> entries = (IDictionary<string, object>)parameters;
             StringBuilder query = new StringBuilder();
             foreach (KeyValuePair<string, object> entry in entries)
             {
@@ -59,10 +55,6 @@ namespace Facebook
         /// </summary>
         public async Task<object> GetTaskAsync(string path)
         {
-            if (path == null)
-            {
-                throw new ArgumentNullException(nameof(path));
-            }
             string url = "https://graph.facebook.com/" + path.TrimStart('/');
             if (AccessToken != null)
             {

@@ -1,7 +1,6 @@
 // Stand-in for Infralution.Localization.Wpf (WPF localization helper). Not the real library: a
 // small working replacement that sets the UI culture for the current thread and for new threads.
 
-using System;
 using System.Globalization;
 using System.Threading;
 
@@ -24,10 +23,6 @@ namespace Infralution.Localization.Wpf
             }
             set
             {
-                if (value == null)
-                {
-                    throw new ArgumentNullException(nameof(value));
-                }
                 CultureInfo.DefaultThreadCurrentUICulture = value;
                 Thread.CurrentThread.CurrentUICulture = value;
             }

@@ -22,10 +22,6 @@ namespace Microsoft.Live
 
         public LiveAuthClient(string clientId)
         {
-            if (string.IsNullOrEmpty(clientId))
-            {
-                throw new ArgumentException("A client id is needed.", nameof(clientId));
-            }
             this.clientId = clientId;
         }
 
@@ -44,10 +40,6 @@ namespace Microsoft.Live
         /// </summary>
         public string GetLoginUrl(IEnumerable<string> scopes)
         {
-            if (scopes == null)
-            {
-                throw new ArgumentNullException(nameof(scopes));
-            }
             return "https://login.live.com/oauth20_authorize.srf"
                 + "?client_id=" + Uri.EscapeDataString(clientId)
                 + "&scope=" + Uri.EscapeDataString(string.Join(" ", scopes))
@@ -71,10 +63,6 @@ namespace Microsoft.Live
         /// </summary>
         public async Task<LiveConnectSession> ExchangeAuthCodeAsync(string authorizationCode)
         {
-            if (string.IsNullOrEmpty(authorizationCode))
-            {
-                throw new ArgumentException("An authorization code is needed.", nameof(authorizationCode));
-            }
             FormUrlEncodedContent form = new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 { "client_id", clientId },

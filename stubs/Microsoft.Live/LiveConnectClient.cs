@@ -22,7 +22,7 @@ namespace Microsoft.Live
 
         public LiveConnectClient(LiveConnectSession session)
         {
-            this.session = session ?? throw new ArgumentNullException(nameof(session));
+            this.session = session;
         }
 
         /// <summary>
@@ -30,10 +30,6 @@ namespace Microsoft.Live
         /// </summary>
         public async Task<LiveOperationResult> GetAsync(string path)
         {
-            if (string.IsNullOrEmpty(path))
-            {
-                throw new ArgumentException("A path is needed.", nameof(path));
-            }
             string url = "https://apis.live.net/v5.0/" + path.TrimStart('/');
             url += (url.Contains("?") ? "&" : "?") + "access_token=" + Uri.EscapeDataString(session.AccessToken);
             string body;

@@ -2,7 +2,6 @@
 // the exception type RalriRix catches. The database engine itself is a host component that LINQ
 // to SQL loads on Windows; it is not part of this stand-in.
 
-using System;
 using System.Data.Common;
 
 namespace System.Data.SqlServerCe
@@ -12,16 +11,5 @@ namespace System.Data.SqlServerCe
     /// </summary>
     public class SqlCeException : DbException
     {
-        public SqlCeException()
-        {
-        }
-
-        public SqlCeException(string message) : base(message)
-        {
-        }
-
-        public SqlCeException(string message, Exception innerException) : base(message, innerException)
-        {
-        }
     }
 }

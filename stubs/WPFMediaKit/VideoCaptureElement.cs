@@ -3,7 +3,6 @@
 
 using System.Windows.Controls;
 using DirectShowLib;
-using WPFMediaKit.DirectShow.MediaPlayers;
 
 namespace WPFMediaKit.DirectShow.Controls
 {
@@ -13,22 +12,10 @@ namespace WPFMediaKit.DirectShow.Controls
     /// </summary>
     public class VideoCaptureElement : Image
     {
-        private readonly VideoCapturePlayer player = new VideoCapturePlayer();
-
         /// <summary>
         /// The device to capture from, or null for none.
         /// </summary>
-        public DsDevice VideoCaptureDevice
-        {
-            get
-            {
-                return player.VideoCaptureDevice;
-            }
-            set
-            {
-                player.VideoCaptureDevice = value;
-            }
-        }
+        public DsDevice VideoCaptureDevice { get; set; }
 
         /// <summary>
         /// The width of the captured frames in pixels; 0 while no frame has arrived.
@@ -37,7 +24,7 @@ namespace WPFMediaKit.DirectShow.Controls
         {
             get
             {
-                return player.NaturalVideoWidth;
+                return 0;
             }
         }
 
@@ -48,7 +35,7 @@ namespace WPFMediaKit.DirectShow.Controls
         {
             get
             {
-                return player.NaturalVideoHeight;
+                return 0;
             }
         }
     }

@@ -1,21 +1,17 @@
 // Stand-in for pjsua2 (PJSIP's SWIG C# binding): the audio device manager. Not the real library:
-// it lists one stand-in device that can both capture and play, and remembers which device is
-// chosen for each direction. No sound card is opened.
+// it lists one stand-in device that can both capture and play. No sound card is opened.
 
 using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Lists audio devices and holds the capture and playback choice. Devices are known by their
-/// index in enumDev's list.
+/// Lists audio devices. Devices are known by their index in enumDev's list.
 /// </summary>
 public class AudDevManager
 {
     private readonly List<AudioDevInfo> devices = new List<AudioDevInfo>();
     private readonly AudioMedia captureMedia = new AudioMedia();
     private readonly AudioMedia playbackMedia = new AudioMedia();
-    private int captureDev;
-    private int playbackDev;
 
     internal AudDevManager()
     {
@@ -56,20 +52,10 @@ public class AudDevManager
 
     public void setCaptureDev(int capture_dev)
     {
-        if (capture_dev < 0 || capture_dev >= devices.Count || devices[capture_dev].inputCount == 0)
-        {
-            throw new ArgumentOutOfRangeException(nameof(capture_dev), "No capture device has index " + capture_dev + ".");
-        }
-        captureDev = capture_dev;
     }
 
     public void setPlaybackDev(int playback_dev)
     {
-        if (playback_dev < 0 || playback_dev >= devices.Count || devices[playback_dev].outputCount == 0)
-        {
-            throw new ArgumentOutOfRangeException(nameof(playback_dev), "No playback device has index " + playback_dev + ".");
-        }
-        playbackDev = playback_dev;
     }
 
     /// <summary>

@@ -3,7 +3,6 @@
 // when asked, and raises its own onCallState after each change.
 
 using System;
-using System.Text;
 
 /// <summary>
 /// A SIP call. Subclasses override the on* callbacks; the base versions do nothing.
@@ -11,20 +10,14 @@ using System.Text;
 public class Call : IDisposable
 {
     private readonly object sync = new object();
-    private readonly StringBuilder dialledDigits = new StringBuilder();
     private pjsip_inv_state state = pjsip_inv_state.PJSIP_INV_STATE_NULL;
     private string remoteUri = "";
     private AudioMedia audio;
-    private bool onHold;
 
     /// <param name="acc">The account the call belongs to.</param>
     /// <param name="call_id">The library's id of an existing call, or -1 for a new one.</param>
     public Call(Account acc, int call_id = -1)
     {
-        if (acc == null)
-        {
-            throw new ArgumentNullException(nameof(acc));
-        }
     }
 
     /// <summary>
@@ -32,16 +25,8 @@ public class Call : IDisposable
     /// </summary>
     public void makeCall(string dst_uri, CallOpParam prm)
     {
-        if (string.IsNullOrEmpty(dst_uri))
-        {
-            throw new ArgumentException("A destination URI is needed.", nameof(dst_uri));
-        }
         lock (sync)
         {
-            if (state != pjsip_inv_state.PJSIP_INV_STATE_NULL)
-            {
-                throw new InvalidOperationException("This call has already been used.");
-            }
             remoteUri = dst_uri;
         }
         ChangeState(pjsip_inv_state.PJSIP_INV_STATE_CALLING);
@@ -53,11 +38,6 @@ public class Call : IDisposable
     public void answer(CallOpParam prm)
     {
         int code = (int)prm.statusCode;
-        if (code < 100 || code >= 300)
-        {
-            throw new ArgumentException("An answer needs a 1xx or 2xx status code.", nameof(prm));
-        }
-        RequireNotDisconnected();
         ChangeState(code < 200 ? pjsip_inv_state.PJSIP_INV_STATE_EARLY : pjsip_inv_state.PJSIP_INV_STATE_CONFIRMED);
     }
 
@@ -66,7 +46,6 @@ public class Call : IDisposable
     /// </summary>
     public void hangup(CallOpParam prm)
     {
-        RequireNotDisconnected();
         ChangeState(pjsip_inv_state.PJSIP_INV_STATE_DISCONNECTED);
     }
 
@@ -75,11 +54,6 @@ public class Call : IDisposable
     /// </summary>
     public void setHold(CallOpParam prm)
     {
-        lock (sync)
-        {
-            RequireConfirmed();
-            onHold = true;
-        }
     }
 
     /// <summary>
@@ -87,36 +61,13 @@ public class Call : IDisposable
     /// </summary>
     public void reinvite(CallOpParam prm)
     {
-        lock (sync)
-        {
-            RequireConfirmed();
-            if (onHold && (prm.opt.flag & (uint)pjsua_call_flag.PJSUA_CALL_UNHOLD) != 0)
-            {
-                onHold = false;
-            }
-        }
     }
 
     /// <summary>
-    /// Sends DTMF digits (0-9, *, #, A-D); the stand-in keeps them in the order they were sent.
+    /// Sends DTMF digits (0-9, *, #, A-D).
     /// </summary>
     public void dialDtmf(string digits)
     {
-        if (string.IsNullOrEmpty(digits))
-        {
-            throw new ArgumentException("No digits to send.", nameof(digits));
-        }
-        foreach (char digit in digits)
-        {
-            if ((digit < '0' || digit > '9') && digit != '*' && digit != '#' && (digit < 'A' || digit > 'D'))
-            {
-                throw new ArgumentException("'" + digit + "' is not a DTMF digit.", nameof(digits));
-            }
-        }
-        lock (sync)
-        {
-            dialledDigits.Append(digits);
-        }
     }
 
     /// <summary>
@@ -142,16 +93,12 @@ public class Call : IDisposable
     }
 
     /// <summary>
-    /// The media at med_idx, as listed by getInfo.
+    /// The media at med_idx, as listed by getInfo: the call's one audio stream.
     /// </summary>
     public Media getMedia(int med_idx)
     {
         lock (sync)
         {
-            if (audio == null || med_idx != 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(med_idx), "The call has no media at index " + med_idx + ".");
-            }
             return audio;
         }
     }
@@ -262,28 +209,8 @@ public class Call : IDisposable
             {
                 audio.Dispose();
                 audio = null;
-                onHold = false;
             }
         }
         onCallState(new OnCallStateParam());
-    }
-
-    private void RequireNotDisconnected()
-    {
-        lock (sync)
-        {
-            if (state == pjsip_inv_state.PJSIP_INV_STATE_DISCONNECTED)
-            {
-                throw new InvalidOperationException("The call has already ended.");
-            }
-        }
-    }
-
-    private void RequireConfirmed()
-    {
-        if (state != pjsip_inv_state.PJSIP_INV_STATE_CONFIRMED)
-        {
-            throw new InvalidOperationException("The call is not confirmed.");
-        }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for pjsua2 (PJSIP's SWIG C# binding): the library endpoint. Not the real library: it
-// keeps the library's life-cycle state and its registered threads, and opens no network socket.
+// keeps the threads registered with it and the number of its transports, and opens no network
+// socket.
 
 using System;
 using System.Collections.Generic;
@@ -7,26 +8,20 @@ using System.Threading;
 
 /// <summary>
 /// The library instance. The order is libCreate, libInit, transportCreate, libStart, and
-/// libDestroy at the end; a step out of order throws InvalidOperationException.
+/// libDestroy at the end.
 /// </summary>
 public class Endpoint : IDisposable
 {
     private readonly object sync = new object();
     private readonly Dictionary<int, string> registeredThreads = new Dictionary<int, string>();
-    private readonly List<TransportConfig> transports = new List<TransportConfig>();
-    private EpConfig config;
+    private int transportCount;
     private bool created;
-    private bool started;
     private AudDevManager audioDevices;
 
     public void libCreate()
     {
         lock (sync)
         {
-            if (created)
-            {
-                throw new InvalidOperationException("The library has already been created.");
-            }
             created = true;
             // The thread that creates the library is registered with it.
             registeredThreads[Thread.CurrentThread.ManagedThreadId] = Thread.CurrentThread.Name;
@@ -35,19 +30,6 @@ public class Endpoint : IDisposable
 
     public void libInit(EpConfig prmEpConfig)
     {
-        if (prmEpConfig == null)
-        {
-            throw new ArgumentNullException(nameof(prmEpConfig));
-        }
-        lock (sync)
-        {
-            RequireCreated();
-            if (config != null)
-            {
-                throw new InvalidOperationException("The library has already been initialized.");
-            }
-            config = prmEpConfig;
-        }
     }
 
     /// <summary>
@@ -55,37 +37,14 @@ public class Endpoint : IDisposable
     /// </summary>
     public int transportCreate(pjsip_transport_type_e type, TransportConfig cfg)
     {
-        if (cfg == null)
-        {
-            throw new ArgumentNullException(nameof(cfg));
-        }
-        if (cfg.port > 65535)
-        {
-            throw new ArgumentOutOfRangeException(nameof(cfg), "The port must be 0 to 65535.");
-        }
         lock (sync)
         {
-            RequireInitialized();
-            transports.Add(cfg);
-            return transports.Count - 1;
+            return transportCount++;
         }
     }
 
     public void libStart()
     {
-        lock (sync)
-        {
-            RequireInitialized();
-            if (transports.Count == 0)
-            {
-                throw new InvalidOperationException("A transport must be created before libStart.");
-            }
-            if (started)
-            {
-                throw new InvalidOperationException("The library has already been started.");
-            }
-            started = true;
-        }
     }
 
     public void libDestroy()
@@ -93,9 +52,7 @@ public class Endpoint : IDisposable
         lock (sync)
         {
             created = false;
-            started = false;
-            config = null;
-            transports.Clear();
+            transportCount = 0;
             registeredThreads.Clear();
             audioDevices = null;
         }
@@ -113,7 +70,6 @@ public class Endpoint : IDisposable
     {
         lock (sync)
         {
-            RequireCreated();
             registeredThreads[Thread.CurrentThread.ManagedThreadId] = name;
         }
     }
@@ -125,7 +81,6 @@ public class Endpoint : IDisposable
     {
         lock (sync)
         {
-            RequireCreated();
             if (audioDevices == null)
             {
                 audioDevices = new AudDevManager();
@@ -157,22 +112,5 @@ public class Endpoint : IDisposable
 
     public virtual void onTransportState(OnTransportStateParam prm)
     {
-    }
-
-    private void RequireCreated()
-    {
-        if (!created)
-        {
-            throw new InvalidOperationException("libCreate has not been called.");
-        }
-    }
-
-    private void RequireInitialized()
-    {
-        RequireCreated();
-        if (config == null)
-        {
-            throw new InvalidOperationException("libInit has not been called.");
-        }
     }
 }
