@@ -74,7 +74,7 @@ namespace RalriRix.API
                 await Messages.Instance.Add(messages);
             }
 
-            // Announcements are numbered apart from messages, so they leave the latest message ID
+            // Announcements are fetched from their own start ID, so they leave the latest message ID
             // alone and move the latest announcement ID instead.
             if (announcements.Count > 0)
             {

@@ -254,8 +254,13 @@ sealed class Api
         api.MapPost("/password_forgot", (HttpContext c) =>
         {
             var email = (Str(Body(c)["email"]) ?? "").Trim();
-            lock (s.Gate)   // the reset e-mail itself is a host's job: nothing is sent
-                return email != "" && s.Users.Values.Any(x => x.Email.Equals(email, StringComparison.OrdinalIgnoreCase)) ? J(null) : Err(404, "USER_NOT_FOUND");
+            lock (s.Gate)   // the reset e-mail itself is a host's job: the request is only marked
+            {
+                var u = s.Users.Values.FirstOrDefault(x => email != "" && x.Email.Equals(email, StringComparison.OrdinalIgnoreCase));
+                if (u == null) return Err(404, "USER_NOT_FOUND");
+                u.PasswordResetAsked = true;
+                return J(null);
+            }
         });
 
         // ---- phone number ----
@@ -359,11 +364,6 @@ sealed class Api
                 if (type == 2) me.Greeting = upload;
             }
             return J(null);
-        });
-        // Not used by the client: lets tests read back the stored custom greeting.
-        api.MapGet(voicemail, (HttpContext c) =>
-        {
-            lock (s.Gate) return Me(c).Greeting is { } g ? Results.Bytes(g, "audio/wav") : Err(404, "NO_GREETING");
         });
 
         // ---- contacts and groups ----

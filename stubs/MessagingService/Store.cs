@@ -14,6 +14,7 @@ public sealed class User
     public int Voicemail;                      // 0 off, 1 default greeting, 2 custom greeting
     public byte[]? Greeting;                   // the custom greeting's WAV bytes
     public DateTime? LastPhoneRelease;
+    public bool PasswordResetAsked;            // set by the forgotten-password request
     public readonly List<ContactEntry> Contacts = new();
 }
 
@@ -48,8 +49,10 @@ public sealed class Store
     {
         this.serviceHosts = serviceHosts.Select(h => h.Trim().ToLowerInvariant()).Where(h => h != "").ToArray();
         var now = DateTime.UtcNow;
+        // Announcements take their IDs from the messages' sequence: the client keeps both in one
+        // table keyed by that ID.
         foreach (var text in announcements)
-            Announcements.Add(new Announcement { Id = Announcements.Count + 1, Text = text, Date = now });
+            Announcements.Add(new Announcement { Id = nextMessageId++, Text = text, Date = now });
     }
 
     /// <summary>Same shape the client gives contact values: e-mail domains lower case and

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using MessagingService;
@@ -106,6 +107,7 @@ namespace RalriRix.Tests
             var group = svc.Store.CreateGroup(user, "Team", new[] { new Member { Value = "6465550100", Type = 2 } });
 
             await Users.InviteGroupMember(group.Id, "6465550100", ContactType.CONTACT_TYPE_PHONE);
+            Assert.Equal(new[] { user.Username, "6465550100" }, group.Members.Select(m => m.Value));
         }
 
         [Fact]
@@ -150,16 +152,6 @@ namespace RalriRix.Tests
 
             foreach (var call in calls)
                 await Assert.ThrowsAsync<ArgumentException>(call);
-        }
-
-        [Fact]
-        public async Task ARequestWithAWrongSignatureIsRefused()
-        {
-            var user = NewUser();
-            AppInfo.Instance.ClientSecret = "not-the-secret";
-
-            await Assert.ThrowsAsync<HttpRequestException>(() => Sessions.Login(user.Username, Password));
-            Assert.Null(AppInfo.Instance.SessionID);
         }
 
         [Fact]

@@ -103,6 +103,7 @@ namespace RalriRix.Tests
             var user = NewUser();
 
             await Sessions.ForgotPassword(user.Email);
+            Assert.True(user.PasswordResetAsked);
         }
     }
 }
