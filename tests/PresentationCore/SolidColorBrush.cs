@@ -9,9 +9,5 @@ namespace System.Windows.Media
     /// <summary>Placeholder of WPF's colour.</summary>
     public struct Color
     {
-        public override string ToString()
-        {
-            return "";
-        }
     }
 }

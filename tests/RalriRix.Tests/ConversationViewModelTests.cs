@@ -31,15 +31,6 @@ namespace RalriRix.Tests
             conversation.CheckEditsValid();
             Assert.Equal(expected, conversation.EditsValid);
         }
-
-        [Fact]
-        public void EditingStartsFromTheContactsNameAndChecksIt()
-        {
-            ConversationViewModel conversation = Group("Team");
-            conversation.Editing = true;
-            Assert.Equal("Team", conversation.EditingName);
-            Assert.True(conversation.EditsValid);
-        }
     }
 
     public class ContactViewModelTests

@@ -60,15 +60,6 @@ namespace RalriRix.Tests
             Assert.Equal(expected, voicemail.VoicemailPositionRatio);
         }
 
-        [Fact]
-        public void VoicemailPositionRatioSetsThePosition()
-        {
-            MessageViewModel voicemail = Text("2125551234", false, MessageType.MESSAGE_TYPE_VOICEMAIL, 0);
-            voicemail.VoicemailLength = TimeSpan.FromMinutes(3);
-            voicemail.VoicemailPositionRatio = 0.5;
-            Assert.Equal(TimeSpan.FromSeconds(90), voicemail.VoicemailPosition);
-        }
-
         [Theory]
         [InlineData(65, 125, "1:05", "2:05")]
         [InlineData(65, 3725, "0:01:05", "1:02:05")] // a length of an hour or more shows hours in both

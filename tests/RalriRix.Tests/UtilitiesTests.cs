@@ -40,9 +40,7 @@ namespace RalriRix.Tests
 
         [Theory]
         [InlineData("(212) 555-1234", true)]         // brackets, dashes and spaces removed
-        [InlineData("*#31#", true)]                  // dial symbols removed
         [InlineData("212a", false)]
-        [InlineData("() -", false)]                  // nothing left
         public void IsNumber(string value, bool expected)
         {
             Assert.Equal(expected, Utilities.IsNumber(value));

@@ -10,9 +10,7 @@ namespace System.Data.Linq.Mapping
 {
     public enum UpdateCheck
     {
-        Always,
-        Never,
-        WhenChanged
+        Never = 1
     }
 
     /// <summary>Placeholder of LINQ to SQL's table mapping; only carries what the models set.</summary>
