@@ -139,15 +139,7 @@ namespace RalriRix.Views
                 try
                 {
                     await f();
-
-                    // The banner is cleared only if this call showed it, so a success does not
-                    // hide a banner that another call is still showing.
-                    if (noConnectionShown)
-                    {
-                        NoConnectionPane.Visibility = Visibility.Hidden;
-                    }
-
-                    return;
+                    break;
                 }
                 catch (Exception e)
                 {
@@ -167,16 +159,18 @@ namespace RalriRix.Views
                     // Without a session no try can succeed: the caller goes on to the sign-in window.
                     if (AppInfo.Instance.SessionID == null)
                     {
-                        if (noConnectionShown)
-                        {
-                            NoConnectionPane.Visibility = Visibility.Hidden;
-                        }
-
-                        return;
+                        break;
                     }
                 }
 
                 await Task.Delay(1000);
+            }
+
+            // The banner is cleared only if this call showed it, so a success does not
+            // hide a banner that another call is still showing.
+            if (noConnectionShown)
+            {
+                NoConnectionPane.Visibility = Visibility.Hidden;
             }
         }
 
