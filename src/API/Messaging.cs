@@ -49,7 +49,6 @@ namespace RalriRix.API
 
         private static async Task<List<Message>> ReadMessages(HttpResponseMessage response)
         {
-            response.EnsureSuccessStatusCode();
             string json = await response.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<List<Message>>(json);
         }
