@@ -137,6 +137,7 @@ namespace RalriRix.API
             AppInfo.Instance.FacebookAccessToken = "";
             AppInfo.Instance.SessionID = null;
             AppInfo.Instance.Email = null;
+            AppInfo.Instance.PhoneNumber = null;
             AppInfo.Instance.Save();
 
             RalriRix.Models.Utilities.DeleteDatabase();
@@ -147,9 +148,14 @@ namespace RalriRix.API
             ViewModels.MessagingViewModel.Instance.Conversations.Clear();
             ViewModels.MessagingViewModel.Instance.Messages.Clear();
             ViewModels.MessagingViewModel.Instance.Calls.Clear();
+            ViewModels.MessagingViewModel.Instance.CurrentContact = null;
             ViewModels.ContactsViewModel.Instance.Contacts.Clear();
             RalriRix.Models.Conversations.Instance.UnreadConversations = 0;
             RalriRix.Models.Messages.Instance.LatestMessageID = 0;
+
+            // The SIP account is built again, from the settings of the next ready session.
+            RalriRix.Calling.Calling.Instance.Uninitialize();
+            _ = App.Initialize();
 
             OnLogout(new EventArgs());
         }

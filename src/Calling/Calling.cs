@@ -30,14 +30,14 @@ namespace RalriRix.Calling
 
         public async Task Initialize()
         {
-            // Initialization runs once; a second call returns without touching the library once an
-            // endpoint exists.
-            if (Endpoint != null)
-                return;
-
             // SIP settings are read only after app info reports ready, so the host check below
             // sees loaded values.
             await AppInfo.Instance.WaitForReadyAsync();
+
+            // Initialization runs once per sign-in; a call that finds an endpoint once the account
+            // is ready (another call waited beside it) returns without touching the library.
+            if (Endpoint != null)
+                return;
 
             if (AppInfo.Instance.SIPHost == null)
                 throw new ArgumentException("Error: SIP information not set");

@@ -1182,10 +1182,13 @@ namespace RalriRix.ViewModels
 
         /// <summary>
         /// Fills the conversation list newest first and builds the call history: call-history
-        /// messages and calls together, sorted newest first, and then cut to CallLoadLimit.
+        /// messages and calls together, sorted newest first, and then cut to CallLoadLimit. Both
+        /// lists are refilled from the store, so a second run (after a sign-in) lists each once.
         /// </summary>
         public async Task Initialize()
         {
+            lock (conversationsLock) Conversations.Clear();
+            lock (callsLock) Calls.Clear();
             foreach (ConversationViewModel cvm in Models.Conversations.Instance.List().OrderByDescending(c => c.LatestMessageTime).Select(c => new ConversationViewModel(c)))
             {
                 await cvm.RefreshConversation();

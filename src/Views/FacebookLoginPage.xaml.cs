@@ -28,6 +28,9 @@ namespace RalriRix.Views
 
         private void FacebookLogin_Loaded(object sender, RoutedEventArgs e)
         {
+            // Every visit starts at the Facebook prompt, not at an earlier visit's form.
+            FacebookLoginBrowser.Visibility = Visibility.Visible;
+            RegistrationForm.Visibility = ErrorBanner.Visibility = LoadingOverlay.Visibility = Visibility.Hidden;
             facebookClient = new FacebookClient();
             dynamic parameters = new ExpandoObject();
             parameters.client_id = AppInfo.Instance.FacebookAppID;

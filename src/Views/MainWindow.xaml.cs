@@ -418,6 +418,7 @@ namespace RalriRix.Views
         private void ClearInfo_Click(object sender, RoutedEventArgs e)
         {
             AppInfo.Instance.Clear();
+            ClearMessages_Click(sender, e);
         }
 
         private void ChangeLanguage_Click(object sender, RoutedEventArgs e)
