@@ -39,13 +39,12 @@ namespace RalriRix.Converters
                 else
                 {
                     int index = 0;
-                    // The pattern is anchored at both ends, so a piece becomes a link only when
-                    // the whole piece is one address with no surrounding text.
-                    foreach (Match match in new Regex(@"^(https?|ftp):\/\/[^\s\/\$\.\?#]+\.[^\s]+$", RegexOptions.IgnoreCase).Matches((string)single))
+                    // Every address in the piece becomes a link, with the text around it kept.
+                    foreach (Match match in new Regex(@"(https?|ftp):\/\/[^\s\/\$\.\?#]+\.[^\s]+", RegexOptions.IgnoreCase).Matches((string)single))
                     {
                         if (match.Index > index)
                         {
-                            paragraph.Inlines.Add(single.Substring(index, match.Index));
+                            paragraph.Inlines.Add(single.Substring(index, match.Index - index));
                         }
 
                         var hyperlink = new Hyperlink(new Run(match.Value));

@@ -7,13 +7,16 @@ namespace RalriRix.Models
     {
         public static bool Running = false;
 
+        // Counts the Starts, so a loop that an earlier Start began knows it is no longer the one.
+        static int currentRun = 0;
+
         /// <summary>
-        /// Runs until Running is cleared; Stop takes effect only after the current delay or refresh
-        /// ends.
+        /// Runs until Running is cleared or a later Start begins another loop; either takes effect
+        /// only after the current delay or refresh ends.
         /// </summary>
-        public static async void UpdateTask()
+        public static async void UpdateTask(int run)
         {
-            while (Running)
+            while (Running && run == currentRun)
             {
                 if (AppInfo.Instance.IsAccountReady)
                 {
@@ -44,7 +47,8 @@ namespace RalriRix.Models
 
             // Start update task
             Running = true;
-            Task.Factory.StartNew(UpdateTask, TaskCreationOptions.LongRunning);
+            int run = ++currentRun;
+            Task.Factory.StartNew(() => UpdateTask(run), TaskCreationOptions.LongRunning);
         }
 
         public static void Stop()

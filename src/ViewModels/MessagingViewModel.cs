@@ -441,8 +441,7 @@ namespace RalriRix.ViewModels
 
         /// <summary>
         /// Messages with a server ID are deleted on the server and then locally. If the server call
-        /// throws, the message is kept. Unsent messages with a filler ID exist only in the view and
-        /// are just removed from it.
+        /// throws, the message is kept. Unsent messages with a filler ID are deleted locally only.
         /// </summary>
         public async Task DeleteMessage(MessageViewModel item)
         {
@@ -460,7 +459,7 @@ namespace RalriRix.ViewModels
             }
             else
             {
-                Messages.Remove(item);
+                await Models.Messages.Instance.Remove(item.Message);
             }
         }
 
@@ -867,10 +866,10 @@ namespace RalriRix.ViewModels
                 else if (e.Action == NotifyCollectionChangedAction.Remove)
                 {
                     // Before removing the item, its predecessor is relinked past it so the Next
-                    // chain stays whole.
+                    // chain stays whole. An item older than the loaded page is not in the thread.
                     foreach (Message msg in e.OldItems)
                     {
-                        if (msg.ContactValue == CurrentContact.ContactValue)
+                        if (msg.ContactValue == CurrentContact.ContactValue && Messages[msg.ID] != null)
                         {
                             var old = Messages[msg.ID];
                             var prev = Messages.ElementAtOrDefault(Messages.IndexOf(old) - 1);
@@ -882,6 +881,9 @@ namespace RalriRix.ViewModels
                             var oldCall = Calls[msg.ID];
                             if (oldCall != null) lock (callsLock) Calls.Remove(oldCall);
                         }
+                        // The entry shows what is now the conversation's latest message.
+                        var cvm = Conversations[msg.ContactValue];
+                        if (cvm != null) await cvm.RefreshConversation();
                     }
                 }
                 else if (e.Action == NotifyCollectionChangedAction.Replace)
@@ -1041,7 +1043,7 @@ namespace RalriRix.ViewModels
                 {
                     foreach (MyCall call in e.OldItems)
                     {
-                        if (call.ContactValue == CurrentContact.ContactValue)
+                        if (call.ContactValue == CurrentContact.ContactValue && Messages[call.ID] != null)
                         {
                             var oldMessage = Messages[call.ID];
                             var prev = Messages.ElementAtOrDefault(Messages.IndexOf(oldMessage) - 1);
@@ -1160,6 +1162,10 @@ namespace RalriRix.ViewModels
                     ConversationViewModel cvm = Conversations[conv.ContactValue];
                     lock (conversationsLock)
                         Conversations.Remove(cvm);
+                    // The store deleted the conversation's messages and calls with it.
+                    lock (callsLock)
+                        foreach (var old in Calls.Where(c => c.ContactValue == conv.ContactValue).ToList())
+                            Calls.Remove(old);
                     if (cvm.Conversation.UnreadCount > 0)
                         NotifyPropertyChanged("UnreadConversations");
                 }
