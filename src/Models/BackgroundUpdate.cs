@@ -11,8 +11,9 @@ namespace RalriRix.Models
         static int currentRun = 0;
 
         /// <summary>
-        /// Runs until Running is cleared or a later Start begins another loop; either takes effect
-        /// only after the current delay or refresh ends.
+        /// Runs until Running is cleared, which takes effect only after the current delay or
+        /// refresh ends, or until a later Start begins another loop, which this one sees before
+        /// its next refresh.
         /// </summary>
         public static async void UpdateTask(int run)
         {
@@ -23,6 +24,7 @@ namespace RalriRix.Models
                     // Waits before each refresh, so the first refresh comes one interval after the
                     // account is ready.
                     await Task.Delay(AppInfo.Instance.UpdateInterval);
+                    if (run != currentRun) break;
 
                     try
                     {
