@@ -59,7 +59,7 @@ namespace RalriRix {
             AnalyticsHandler = new AnalyticsHandler();
         }
 
-        async private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e) {
+        private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e) {
             var ex = e.ExceptionObject as Exception;
 
             // Each crash is appended to the same log file, so earlier crashes are kept.
@@ -76,16 +76,17 @@ namespace RalriRix {
             payload.ExceptionFatal = e.IsTerminating;
             payload.HitType = Analytics.Payload.T.Exception;
             // The report is started before the message box so that it is sent while the box is
-            // open. It is awaited only after the box is closed.
-            var task = Analytics.GoogleAnalytics.POST(payload);
+            // open. The handler waits for both, as the process ends once it returns; the report
+            // runs on the thread pool, so the wait needs no turn of the UI thread.
+            var task = System.Threading.Tasks.Task.Run(() => Analytics.GoogleAnalytics.POST(payload));
 
             // MessageBox must run on the UI thread, and the exception may have come from another
             // thread.
-            await Dispatcher.BeginInvoke((Action)delegate {
+            Dispatcher.Invoke((Action)delegate {
                 MessageBox.Show(ex.ToString(), "Uncaught Exception", MessageBoxButton.OK, MessageBoxImage.Error);
             });
 
-            await task;
+            task.Wait();
         }
 
         private void Application_Exit(object sender, ExitEventArgs e) {

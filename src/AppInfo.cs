@@ -237,6 +237,7 @@ namespace RalriRix
                     NotifyPropertyChanging("SoundsToPlay");
                     soundsToPlay = (ToPlay)value;
                     NotifyPropertyChanged("SoundsToPlay");
+                    Save();
                 }
             }
         }
@@ -725,8 +726,11 @@ namespace RalriRix
         {
             try
             {
-                var store = IsolatedStorageFile.GetUserStoreForAssembly();
-                store.DeleteFile("appinfo.cfg");
+                using (var store = IsolatedStorageFile.GetUserStoreForAssembly())
+                {
+                    if (store.FileExists("appinfo.cfg"))
+                        store.DeleteFile("appinfo.cfg");
+                }
                 Models.Utilities.DeleteDatabase();
             }
             catch (Exception e) { };
@@ -785,14 +789,19 @@ namespace RalriRix
                                 webCamSetting = (string)dict["WebCam"];
                             }
                             catch (Exception e) { };
+                            try
+                            {
+                                soundsToPlay = (ToPlay)(int)dict["SoundsToPlay"];
+                            }
+                            catch (Exception e) { };
                         }
                     }
                     catch (Exception e)
                     {
                         SessionID = null;
                         Username = null;
-                        LatestAnnouncementID = 0;
                         guid = Guid.NewGuid();
+                        LatestAnnouncementID = 0;
                     }
                 }
             }
@@ -812,6 +821,7 @@ namespace RalriRix
                     {"NotificationSound", Resources.Sounds.NotificationSounds.IndexOf(notificationSound)},
                     {"ShowNotifications", showNotifications},
                     {"GUID", guid},
+                    {"SoundsToPlay", (int)soundsToPlay},
                 };
 
                 if (microphone != null)

@@ -32,42 +32,48 @@ namespace RalriRix.API
             // While true, Update returns at once, so assigning the fetched values below does not
             // echo them back to the service as a PATCH.
             isSetting = true; //prevent update from updating
-            AppInfo.Instance.Email = parsedResponse.email;
-            AppInfo.Instance.Credits = parsedResponse.credits;
-            // The service sends voicemail as a string holding an integer; a non-numeric value
-            // throws FormatException here, after isSetting is already true, leaving it set so
-            // every later Update returns true without sending.
-            AppInfo.Instance.Voicemail = (VoicemailType)int.Parse((string)parsedResponse.voicemail);
-            AppInfo.Instance.FirstName = parsedResponse.first_name;
-            AppInfo.Instance.LastName = parsedResponse.last_name;
-            AppInfo.Instance.Signature = parsedResponse.signature;
-            // The phone number and SIP fields are treated as optional as a group: if any read here
-            // throws, PhoneNumber is cleared, and fields assigned before the failure keep their
-            // new values.
             try
             {
-                AppInfo.Instance.PhoneNumber = parsedResponse.phone_number;
-                AppInfo.Instance.SIPHost = parsedResponse.sip_IP;
-                AppInfo.Instance.SIPProxy = parsedResponse.sip.proxy;
+                AppInfo.Instance.Email = parsedResponse.email;
+                AppInfo.Instance.Credits = parsedResponse.credits;
+                // The service sends voicemail as a string holding an integer; a non-numeric value
+                // throws FormatException here.
+                AppInfo.Instance.Voicemail = (VoicemailType)int.Parse((string)parsedResponse.voicemail);
+                AppInfo.Instance.FirstName = parsedResponse.first_name;
+                AppInfo.Instance.LastName = parsedResponse.last_name;
+                AppInfo.Instance.Signature = parsedResponse.signature;
+                // The phone number and SIP fields are treated as optional as a group: if any read here
+                // throws, PhoneNumber is cleared, and fields assigned before the failure keep their
+                // new values.
+                try
+                {
+                    AppInfo.Instance.PhoneNumber = parsedResponse.phone_number;
+                    AppInfo.Instance.SIPHost = parsedResponse.sip_IP;
+                    AppInfo.Instance.SIPProxy = parsedResponse.sip.proxy;
 
-                AppInfo.Instance.SIPUsername = parsedResponse.sip_username;
-                AppInfo.Instance.SIPPassword = parsedResponse.sip_password;
-                // Builds a display-name SIP URI, e.g. "Ann Lee" <sip:1001@host>, from the local
-                // contact name and the nested sip object rather than the flat sip_username field.
-                AppInfo.Instance.SIPAccountURL = "\""
-                    + AppInfo.Instance.SelfContact.Name
-                    + "\" <sip:"
-                    + parsedResponse.sip.username
-                    + "@"
-                    + parsedResponse.sip.host
-                    + ">";
+                    AppInfo.Instance.SIPUsername = parsedResponse.sip_username;
+                    AppInfo.Instance.SIPPassword = parsedResponse.sip_password;
+                    // Builds a display-name SIP URI, e.g. "Ann Lee" <sip:1001@host>, from the local
+                    // contact name and the nested sip object rather than the flat sip_username field.
+                    AppInfo.Instance.SIPAccountURL = "\""
+                        + AppInfo.Instance.SelfContact.Name
+                        + "\" <sip:"
+                        + parsedResponse.sip.username
+                        + "@"
+                        + parsedResponse.sip.host
+                        + ">";
+                }
+                catch (Exception)
+                {
+                    AppInfo.Instance.PhoneNumber = null;
+                }
             }
-            catch (Exception)
+            finally
             {
-                AppInfo.Instance.PhoneNumber = null;
+                // Cleared after all assignments, and also when one of them throws, so Save below
+                // and every later Update run with updates re-enabled.
+                isSetting = false; //free!
             }
-            // Cleared only after all assignments, so Save below runs with updates re-enabled.
-            isSetting = false; //free!
             AppInfo.Instance.Save();
             AppInfo.Instance.updateAccountReady();
         }

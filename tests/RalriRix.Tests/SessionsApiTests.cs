@@ -33,11 +33,21 @@ namespace RalriRix.Tests
         {
             var user = NewUser();
             user.FacebookId = "fb-1001";
-
-            Assert.Equal(Sessions.SessionStatus.Normal, await Sessions.FacebookLogin("fb-1001", "fb-token"));
+            string loginType = null;
+            Sessions.LoginHandler onLogin = (type, e) => loginType = type;
+            Sessions.OnLogin += onLogin;
+            try
+            {
+                Assert.Equal(Sessions.SessionStatus.Normal, await Sessions.FacebookLogin("fb-1001", "fb-token"));
+            }
+            finally
+            {
+                Sessions.OnLogin -= onLogin;
+            }
 
             Assert.Equal(user.Username, svc.Store.Sessions[AppInfo.Instance.SessionID]);
             Assert.Equal(user.Username, AppInfo.Instance.Username);
+            Assert.Equal("facebook", loginType);
         }
 
         [Fact]
