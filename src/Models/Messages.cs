@@ -114,10 +114,9 @@ namespace RalriRix.Models
                             conversations.Add(conversation.ContactValue, conversation);
                         }
 
-                        // Read status comes from the incoming message, so an update that is still
-                        // unread counts again; only a conversation at 0 adds one to the unread
-                        // conversation total.
-                        if (!m.Read)
+                        // Only a new unread message counts, so a stored one that arrives again does
+                        // not; only a conversation at 0 adds one to the unread conversation total.
+                        if (!m.Read && realMsg == null)
                         {
                             if (conversation.UnreadCount == 0)
                             {
@@ -247,8 +246,8 @@ namespace RalriRix.Models
             });
 
             // Listeners receive the messages as passed in, including any that had no row in the
-            // store.
-            await NotifyCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, messages));
+            // store; as a list, so each is one removed item.
+            await NotifyCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, messages.ToList()));
         }
 
         //
