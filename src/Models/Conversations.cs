@@ -46,7 +46,8 @@ namespace RalriRix.Models {
                             oldConversation.Copy(conversation);
                             updated.Add(oldConversation);
                         }
-                        else {
+                        else if (!added.Exists(c => c.ContactValue == conversation.ContactValue)) {
+                            // A contact value repeated in this batch is inserted once.
                             added.Add(conversation);
                         }
                         
@@ -113,10 +114,10 @@ namespace RalriRix.Models {
                     Conversation conversation = dataContext.Conversations.SingleOrDefault(c => c.ContactValue == conv.ContactValue);
                     if (conversation != null) {
                         dataContext.Conversations.DeleteOnSubmit(conversation);
-                        // SubmitChanges runs only when the conversation row exists. If it is
-                        // absent, the queued message and call deletions are never sent.
-                        dataContext.SubmitChanges();
                     }
+                    // Submitted also when the conversation row is absent, so its messages and
+                    // calls still go.
+                    dataContext.SubmitChanges();
                 }
             });
             await NotifyCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, conv));
@@ -181,7 +182,9 @@ namespace RalriRix.Models {
                     if(conv.UnreadCount > 0) {
                         UnreadConversations--;
                     }
-                    conv.UnreadCount = tempConv.UnreadCount = 0;
+                    conv.UnreadCount = 0;
+                    // A conversation without a stored row still has its messages marked read.
+                    if (tempConv != null) tempConv.UnreadCount = 0;
                     var unreadMessages = dataContext.Messages.Where(m => m.ContactValue == conv.ContactValue && !m.Read);
                     foreach (Message message in unreadMessages) {
                         message.Read = true;
