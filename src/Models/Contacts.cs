@@ -74,15 +74,15 @@ namespace RalriRix.Models
                     foreach (Contact contact in contacts)
                     {
                         // Each lookup queries the database, so an earlier contact in this batch
-                        // that is only pending insert is not found; a repeated new value is added
-                        // twice.
+                        // that is only pending insert is not found there; a repeated new value is
+                        // added once.
                         Contact existing = db.Contacts.SingleOrDefault(c => c.ContactValue == contact.ContactValue);
                         if (existing != null)
                         {
                             existing.Copy(contact);
                             updated.Add(existing);
                         }
-                        else
+                        else if (!added.Exists(c => c.ContactValue == contact.ContactValue))
                         {
                             added.Add(contact);
                         }
@@ -112,7 +112,13 @@ namespace RalriRix.Models
                         foreach (System.Data.Linq.ObjectChangeConflict conflict in db.ChangeConflicts)
                             conflict.Resolve(System.Data.Linq.RefreshMode.OverwriteCurrentValues);
                     }
-                    catch (Exception) { }
+                    catch (Exception)
+                    {
+                        // Nothing of the batch was saved, so no conversation or event follows.
+                        added.Clear();
+                        updated.Clear();
+                        conversations.Clear();
+                    }
                 }
             });
 
