@@ -214,9 +214,9 @@ namespace RalriRix.Models {
                                                  join member in txtn.Contacts on gm.MemberContactValue equals member.ContactValue
                                                  into contacts from contact in contacts
                                                  select contact;
-                        // SingleOrDefault throws if two members of this group share the name, so a
-                        // repeated display name fails here rather than picking one.
-                        var result = (from c in groupContactValues where c.Name == GroupMemberContactName select c).SingleOrDefault();
+                        // Two members of this group may share the name; either one carries it, so the
+                        // first is taken.
+                        var result = (from c in groupContactValues where c.Name == GroupMemberContactName select c).FirstOrDefault();
                         // Falls through to the plain contact value lookup when no group member
                         // matches the name.
                         if (result != null) return result;
