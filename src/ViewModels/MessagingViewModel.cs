@@ -419,10 +419,11 @@ namespace RalriRix.ViewModels
         #region Update Data Model
         public void SendTextMessage(string message, Action<MessageViewModel> successCallback)
         {
-            Random rand = new Random();
+            Random rand = new Random(Guid.NewGuid().GetHashCode());
             // The ID is a random non-positive number, so the message can be keyed in Messages
             // until the server assigns the real ID. DeleteMessage treats an ID of 0 or more as
-            // already on the server.
+            // already on the server. Each Random gets its own seed, so two sends within the same
+            // clock tick do not draw the same ID.
             int id = -Math.Abs(rand.Next()); // Generate negative random message id as filler
             Message msg = new Message(id, CurrentContact.ContactValue, CurrentContact.ContactType, true, MessageType.MESSAGE_TYPE_TEXT, DateTime.UtcNow, message);
 
@@ -431,7 +432,7 @@ namespace RalriRix.ViewModels
 
         public void SendImageMessage(string fileName, Action<MessageViewModel> successCallback = null)
         {
-            Random rand = new Random();
+            Random rand = new Random(Guid.NewGuid().GetHashCode());
             // Same filler ID scheme as text messages. The file name is passed as content and is
             // copied to the image store after a successful send.
             int id = -Math.Abs(rand.Next()); // Generate negative random message id as filler
@@ -496,15 +497,14 @@ namespace RalriRix.ViewModels
             queueTimer.Elapsed += async (object sender, ElapsedEventArgs args) =>
             {
                 queueTimer.Stop();
-                queueTimerActive = false;
 
                 Message msg;
                 Action<MessageViewModel> successCallback;
                 lock (sendQueue)
                 {
-                    // The queue is drained, so the timer stays stopped and queueTimerActive stays
-                    // false.
-                    if (sendQueue.Count == 0) return;
+                    // The queue is drained, so the timer stays stopped and queueTimerActive turns
+                    // false. Until then it stays true, so SendMessage does not start a second send.
+                    if (sendQueue.Count == 0) { queueTimerActive = false; return; }
 
                     var item = sendQueue.Dequeue();
                     msg = item.Item1;
