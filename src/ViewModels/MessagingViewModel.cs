@@ -1148,11 +1148,12 @@ namespace RalriRix.ViewModels
             }
             else if (e.Action == NotifyCollectionChangedAction.Replace)
             {
-                // Pairs old and new items only up to the shorter list.
+                // Pairs old and new items only up to the shorter list; one no longer listed (a
+                // conversation removed meanwhile) is skipped.
                 for (int i = 0; i < e.OldItems.Count && i < e.NewItems.Count; i++)
                 {
                     var old = Conversations[((Conversation)e.OldItems[i]).ContactValue];
-                    old.Conversation = (Conversation)e.NewItems[i];
+                    if (old != null) old.Conversation = (Conversation)e.NewItems[i];
                 }
             }
             else if (e.Action == NotifyCollectionChangedAction.Remove)
@@ -1160,6 +1161,8 @@ namespace RalriRix.ViewModels
                 foreach (Conversation conv in e.OldItems)
                 {
                     ConversationViewModel cvm = Conversations[conv.ContactValue];
+                    // A second delete of a conversation that is already gone finds nothing.
+                    if (cvm == null) continue;
                     lock (conversationsLock)
                         Conversations.Remove(cvm);
                     // The store deleted the conversation's messages and calls with it.
