@@ -228,10 +228,11 @@ namespace RalriRix.Views
             {
                 try
                 {
-                    // Only IOException is handled here. Other load failures propagate.
+                    // A file that cannot be read or decoded as an image (one picked under "All files")
+                    // shows the message below.
                     vm.EditingAvatar = Utilities.StoreAvatarImage(new BitmapImage(new Uri(dialog.FileName)));
                 }
-                catch (System.IO.IOException)
+                catch (Exception ex) when (ex is System.IO.IOException || ex is NotSupportedException || ex is FormatException)
                 {
                     MainWindow mw = (MainWindow)Window.GetWindow(this);
                     MessageBox.Show(mw, "Could not read image.", "Error", MessageBoxButton.OK);

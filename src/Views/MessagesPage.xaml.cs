@@ -336,9 +336,16 @@ namespace RalriRix.Views
             if (message.Message.Type == MessageType.MESSAGE_TYPE_IMAGE)
             {
                 // Image message content is used as the image URI, so copying loads the picture
-                // from there rather than copying the path text.
-                BitmapImage img = new BitmapImage(new Uri(message.Message.Content));
-                Clipboard.SetImage(img);
+                // from there rather than copying the path text. A sent file that is no image
+                // (picked under "All files") copies nothing.
+                try
+                {
+                    BitmapImage img = new BitmapImage(new Uri(message.Message.Content));
+                    Clipboard.SetImage(img);
+                }
+                catch (Exception ex) when (ex is IOException || ex is NotSupportedException || ex is FormatException)
+                {
+                }
             }
             else
             {
