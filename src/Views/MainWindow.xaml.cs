@@ -243,19 +243,23 @@ namespace RalriRix.Views
         }
 
         /// <summary>
-        /// Runs on a System.Timers thread every 800 ms. With no unread conversations the icon stays
-        /// normal. Otherwise each tick swaps between the two icons, which makes it blink.
+        /// Runs on a System.Timers thread every 800 ms, so the icon is set through the dispatcher.
+        /// With no unread conversations the icon stays normal. Otherwise each tick swaps between
+        /// the two icons, which makes it blink.
         /// </summary>
         private void OnBlinkTimerTick(object s, ElapsedEventArgs args)
         {
-            if (Models.Conversations.Instance.UnreadConversations == 0)
+            Dispatcher.BeginInvoke(new Action(() =>
             {
-                SystemTrayIcon.Icon = iconNormal;
-            }
-            else
-            {
-                SystemTrayIcon.Icon = (SystemTrayIcon.Icon == iconNormal) ? iconActive : iconNormal;
-            }
+                if (Models.Conversations.Instance.UnreadConversations == 0)
+                {
+                    SystemTrayIcon.Icon = iconNormal;
+                }
+                else
+                {
+                    SystemTrayIcon.Icon = (SystemTrayIcon.Icon == iconNormal) ? iconActive : iconNormal;
+                }
+            }));
         }
 
         private async void Instance_OnCallReceived(Calling.ActiveCall sender, EventArgs args)
