@@ -80,13 +80,13 @@ namespace RalriRix.Views
 
         void Instance_OnCallAnswered(Calling.ActiveCall sender, EventArgs args)
         {
-            // Only answered incoming calls return the menu pane to the main menu; outgoing calls
-            // already switched to the call menu when made.
+            // Only answered incoming calls switch the menu pane to the call menu here; outgoing
+            // calls already switched to it when made.
             if (!sender.IsOutgoing) // if not outgoing, then incoming
             {
                 Dispatcher.BeginInvoke(new System.Action(() =>
                 {
-                    this.MenuPane.Navigate(Pages.MenuPage);
+                    this.MenuPane.Navigate(Pages.CallMenuPage);
                 }));
             }
         }
