@@ -196,10 +196,6 @@ namespace RalriRix.Views
 
         private void MessageCameraCapture_Click(object sender, RoutedEventArgs e)
         {
-            // Unchecking the toggle closes the popup and releases the camera; the frame is
-            // rendered from the element before it goes away from the screen.
-            TakePictureToggle.IsChecked = false;
-
             // Each capture overwrites the same file in the app data folder, so only the latest
             // snapshot is kept there.
             string imagePath = Path.Combine(AppInfo.Instance.AppDataFolder, "webcam_image.jpg");
@@ -209,6 +205,10 @@ namespace RalriRix.Views
                     new RenderTargetBitmap( WebcamCapture.NaturalVideoWidth, WebcamCapture.NaturalVideoHeight, 96, 96, PixelFormats.Default);
 
                 rtb.Render(WebcamCapture);
+
+                // Unchecking the toggle closes the popup and releases the camera, so it waits
+                // until the frame has been rendered from the element.
+                TakePictureToggle.IsChecked = false;
 
                 JpegBitmapEncoder encoder = new JpegBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(rtb));
@@ -221,6 +221,7 @@ namespace RalriRix.Views
             {
                 // If rendering or saving fails nothing is sent, so a partial or stale file is
                 // never posted.
+                TakePictureToggle.IsChecked = false;
                 return;
             }
 
