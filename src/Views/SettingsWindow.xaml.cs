@@ -178,7 +178,10 @@ namespace RalriRix.Views
         // non-numeric Tag makes int.Parse throw, and only HttpRequestException is caught here.
         await Constants.Update((Constants.UpdatedValues)int.Parse((string)((TextBox)sender).Tag));
       }
-      catch (HttpRequestException) { }
+      catch (HttpRequestException)
+      {
+        MessageBox.Show(this, "Could not save the change.", "Error", MessageBoxButton.OK);
+      }
     }
 
     private void Window_Closing(object sender, CancelEventArgs e)
@@ -200,9 +203,9 @@ namespace RalriRix.Views
       }
       catch (ArgumentException ae)
       {
-        // An ArgumentException only shows its message; the method then continues, resets the area
-        // code and hides the panel as if it had succeeded.
+        // An ArgumentException shows its message and leaves the panel open with its area code.
         MessageBox.Show(ae.Message);
+        return;
       }
       catch (Exception)
       {
