@@ -29,6 +29,13 @@ namespace RalriRix.Views
             // IDs are unique per window and let the visibility handler find the bound item.
             notification.ID = count++;
 
+            // Alerts that arrive while disabled are not kept.
+            if(!AppInfo.Instance.ShowNotifications)
+            {
+                Hide();
+                return;
+            }
+
             if(Notifications.Count + 1 > MAX_NOTIFICATIONS)
             {
                 buffer.Add(notification);
@@ -36,14 +43,6 @@ namespace RalriRix.Views
             else
             {
                 Notifications.Add(notification);
-            }
-
-            // The alert is already stored above, so alerts that arrive while disabled still build
-            // up in the lists.
-            if(!AppInfo.Instance.ShowNotifications)
-            {
-                Hide();
-                return;
             }
 
             if (Notifications.Count > 0 && !this.IsActive)
@@ -62,7 +61,7 @@ namespace RalriRix.Views
             }
 
             // Promotes the oldest waiting alert, keeping arrival order and at most four shown.
-            if (buffer.Count > 0)
+            if (buffer.Count > 0 && Notifications.Count < MAX_NOTIFICATIONS)
             {
                 Notifications.Add(buffer[0]);
                 buffer.RemoveAt(0);
@@ -89,7 +88,7 @@ namespace RalriRix.Views
             Grid element = sender as Grid;
 
             // Looks up the item by ID, so this yields null once it has left Notifications;
-            // RemoveNotification then removes nothing but still promotes a buffered alert.
+            // RemoveNotification then removes nothing and promotes only into a free place.
             RemoveNotification(Notifications.SingleOrDefault(n => n.ID == (element.Tag as Notification).ID));
         }
 
