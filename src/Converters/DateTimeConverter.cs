@@ -41,9 +41,9 @@ namespace RalriRix.Converters
                 localValue += TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
             }
 
-            // delta.Days truncates toward zero. For example, 1 day 23 hours gives 1 and is shown
-            // as Yesterday; the branches below count elapsed 24-hour spans, not calendar days.
-            TimeSpan delta = utcNow - localValue;
+            // The branches below count calendar days: late yesterday evening seen this morning is
+            // Yesterday, and two calendar days ago shows the weekday.
+            TimeSpan delta = utcNow.Date - localValue.Date;
 
             // The year test comes first, so anything from a different calendar year gets a full
             // date even if it is only hours old.
@@ -156,9 +156,9 @@ namespace RalriRix.Converters
                 localValue += TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
             }
 
-            TimeSpan delta = utcNow - localValue;
+            TimeSpan delta = utcNow.Date - localValue.Date;
 
-            // The check is > 1 rather than >= 7, so anything two or more whole days old shows a
+            // The check is > 1 rather than >= 7, so anything two or more calendar days old shows a
             // culture-specific short date.
             if (delta.Days > 1)
             {
