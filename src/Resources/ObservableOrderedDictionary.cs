@@ -101,14 +101,18 @@ namespace RalriRix.Resources
         public new void Remove(TValue item)
         {
             base.Remove(item);
-            dictionary.Remove(getKeyFunction(item));
+            // The key leaves the index only with the item it names, not with another item of the
+            // same key.
+            if (EqualityComparer<TValue>.Default.Equals(this[getKeyFunction(item)], item))
+                dictionary.Remove(getKeyFunction(item));
         }
 
         public new void RemoveAt(int index)
         {
             TValue x = base[index];
             base.RemoveAt(index);
-            dictionary.Remove(getKeyFunction(x));
+            if (EqualityComparer<TValue>.Default.Equals(this[getKeyFunction(x)], x))
+                dictionary.Remove(getKeyFunction(x));
         }
 
         /// <summary>
