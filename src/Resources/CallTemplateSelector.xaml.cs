@@ -40,7 +40,9 @@ namespace RalriRix.Resources
                     }));
                 }
             };
-            call.ActiveCall.PropertyChanged += handler;
+            // Only a ringing call can still leave Incoming, so only then is the handler attached.
+            if (call.ActiveCall.State == ActiveCall.CallState.Incoming)
+                call.ActiveCall.PropertyChanged += handler;
 
             ActiveCall.CallState state = call.ActiveCall.State;
             return state == ActiveCall.CallState.Incoming ?  

@@ -14,6 +14,12 @@ namespace RalriRix.Views
             // Both ending and answering close this notice, so it never outlives the ringing phase.
             Calling.Calling.Instance.OnCallEnded += Instance_OnCallEnded;
             Calling.Calling.Instance.OnCallAnswered += Instance_OnCallEnded;
+            // A closed notice cannot be shown again, so it lets go of the call events.
+            Closed += (s, e) =>
+            {
+                Calling.Calling.Instance.OnCallEnded -= Instance_OnCallEnded;
+                Calling.Calling.Instance.OnCallAnswered -= Instance_OnCallEnded;
+            };
         }
 
         private void Instance_OnCallEnded(ActiveCall sender, EventArgs args)

@@ -15,6 +15,8 @@ namespace RalriRix.Views
             // Anonymous wrapper lets bindings reach both the view model and app info.
             DataContext = new { VM = MessagingViewModel.Instance, Info = AppInfo.Instance };
             Calling.Calling.Instance.OnCallEnded += Instance_OnCallEnded;
+            // A closed popout cannot be shown again, so it lets go of the call event.
+            Closed += (s, e) => Calling.Calling.Instance.OnCallEnded -= Instance_OnCallEnded;
         }
 
         private void Instance_OnCallEnded(ActiveCall sender, EventArgs args)
