@@ -138,9 +138,10 @@ namespace RalriRix.Views
                         if (PhoneNumberUtil.GetInstance().GetRegionCodeForNumber(num) == "US" || PhoneNumberUtil.GetInstance().GetRegionCodeForNumber(num) == "CA")
                         {
                             this.RateText.Visibility = System.Windows.Visibility.Visible;
-                            // Awaited while typing goes on. A slow reply for an earlier number can
-                            // still show FreeText after the number has changed.
-                            if (await RalriRix.API.Users.CheckNetwork(this.currentNumber))
+                            // Awaited while typing goes on, so a reply counts only while its
+                            // number is still the one shown.
+                            string checkedNumber = this.currentNumber;
+                            if (await RalriRix.API.Users.CheckNetwork(checkedNumber) && checkedNumber == this.currentNumber)
                             {
                                 this.FreeText.Visibility = System.Windows.Visibility.Visible;
                                 this.RateText.Visibility = System.Windows.Visibility.Hidden;
