@@ -103,7 +103,7 @@ namespace RalriRix.Views
                 LoadingOverlay.Visibility = Visibility.Hidden;
                 return;
             }
-            var result = await RalriRix.API.Sessions.FacebookSignUp(Username.Text, AppInfo.Instance.Email, AppInfo.Instance.FacebookUserID, AppInfo.Instance.FacebookAccessToken, AppInfo.Instance.FirstName, AppInfo.Instance.LastName);
+            var result = await RalriRix.API.Sessions.FacebookSignUp(username, AppInfo.Instance.Email, AppInfo.Instance.FacebookUserID, AppInfo.Instance.FacebookAccessToken, AppInfo.Instance.FirstName, AppInfo.Instance.LastName);
             switch (result) {
                 case RalriRix.API.Sessions.SignUpStatus.Normal:
                     ErrorBanner.Visibility = Visibility.Hidden;
