@@ -80,13 +80,13 @@ namespace RalriRix.Views
 
         void Instance_OnCallAnswered(Calling.ActiveCall sender, EventArgs args)
         {
-            // Only answered incoming calls return the menu pane to the main menu; outgoing calls
-            // already switched to the call menu when made.
+            // Only answered incoming calls switch the menu pane to the call menu here; outgoing
+            // calls already switched to it when made.
             if (!sender.IsOutgoing) // if not outgoing, then incoming
             {
                 Dispatcher.BeginInvoke(new System.Action(() =>
                 {
-                    this.MenuPane.Navigate(Pages.MenuPage);
+                    this.MenuPane.Navigate(Pages.CallMenuPage);
                 }));
             }
         }
@@ -196,10 +196,6 @@ namespace RalriRix.Views
 
         private void MessageCameraCapture_Click(object sender, RoutedEventArgs e)
         {
-            // Unchecking the toggle closes the popup and releases the camera; the frame is
-            // rendered from the element before it goes away from the screen.
-            TakePictureToggle.IsChecked = false;
-
             // Each capture overwrites the same file in the app data folder, so only the latest
             // snapshot is kept there.
             string imagePath = Path.Combine(AppInfo.Instance.AppDataFolder, "webcam_image.jpg");
@@ -209,6 +205,10 @@ namespace RalriRix.Views
                     new RenderTargetBitmap( WebcamCapture.NaturalVideoWidth, WebcamCapture.NaturalVideoHeight, 96, 96, PixelFormats.Default);
 
                 rtb.Render(WebcamCapture);
+
+                // Unchecking the toggle closes the popup and releases the camera, so it waits
+                // until the frame has been rendered from the element.
+                TakePictureToggle.IsChecked = false;
 
                 JpegBitmapEncoder encoder = new JpegBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(rtb));
@@ -221,6 +221,7 @@ namespace RalriRix.Views
             {
                 // If rendering or saving fails nothing is sent, so a partial or stale file is
                 // never posted.
+                TakePictureToggle.IsChecked = false;
                 return;
             }
 
@@ -336,9 +337,16 @@ namespace RalriRix.Views
             if (message.Message.Type == MessageType.MESSAGE_TYPE_IMAGE)
             {
                 // Image message content is used as the image URI, so copying loads the picture
-                // from there rather than copying the path text.
-                BitmapImage img = new BitmapImage(new Uri(message.Message.Content));
-                Clipboard.SetImage(img);
+                // from there rather than copying the path text. A sent file that is no image
+                // (picked under "All files") copies nothing.
+                try
+                {
+                    BitmapImage img = new BitmapImage(new Uri(message.Message.Content));
+                    Clipboard.SetImage(img);
+                }
+                catch (Exception ex) when (ex is IOException || ex is NotSupportedException || ex is FormatException)
+                {
+                }
             }
             else
             {
