@@ -7,25 +7,32 @@ namespace RalriRix.Tests
 {
     public class SessionsApiTests : ApiTestBase
     {
-        [Fact]
-        public async Task LoginStoresTheSessionAndTheServiceUsername()
+        /// <summary>Runs a login that must succeed and returns the type its OnLogin event gave.</summary>
+        private static async Task<string> LoginType(Func<Task<Sessions.SessionStatus>> login)
         {
-            var user = NewUser();
             string loginType = null;
             Sessions.LoginHandler onLogin = (type, e) => loginType = type;
             Sessions.OnLogin += onLogin;
             try
             {
-                Assert.Equal(Sessions.SessionStatus.Normal, await Sessions.Login(user.Username.ToUpperInvariant(), Password));
+                Assert.Equal(Sessions.SessionStatus.Normal, await login());
             }
             finally
             {
                 Sessions.OnLogin -= onLogin;
             }
+            return loginType;
+        }
+
+        [Fact]
+        public async Task LoginStoresTheSessionAndTheServiceUsername()
+        {
+            var user = NewUser();
+
+            Assert.Equal("normal", await LoginType(() => Sessions.Login(user.Username.ToUpperInvariant(), Password)));
 
             Assert.Equal(user.Username, svc.Store.Sessions[AppInfo.Instance.SessionID]);
             Assert.Equal(user.Username, AppInfo.Instance.Username);
-            Assert.Equal("normal", loginType);
         }
 
         [Fact]
@@ -33,21 +40,11 @@ namespace RalriRix.Tests
         {
             var user = NewUser();
             user.FacebookId = "fb-1001";
-            string loginType = null;
-            Sessions.LoginHandler onLogin = (type, e) => loginType = type;
-            Sessions.OnLogin += onLogin;
-            try
-            {
-                Assert.Equal(Sessions.SessionStatus.Normal, await Sessions.FacebookLogin("fb-1001", "fb-token"));
-            }
-            finally
-            {
-                Sessions.OnLogin -= onLogin;
-            }
+
+            Assert.Equal("facebook", await LoginType(() => Sessions.FacebookLogin("fb-1001", "fb-token")));
 
             Assert.Equal(user.Username, svc.Store.Sessions[AppInfo.Instance.SessionID]);
             Assert.Equal(user.Username, AppInfo.Instance.Username);
-            Assert.Equal("facebook", loginType);
         }
 
         [Fact]
