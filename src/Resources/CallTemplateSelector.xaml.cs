@@ -28,7 +28,8 @@ namespace RalriRix.Resources
                 if (args.PropertyName == "State" && call.ActiveCall.State != ActiveCall.CallState.Incoming)
                 {
                     // Removing the handler before reselecting keeps state changes from stacking
-                    // reselections; each SelectTemplate call attaches its own handler.
+                    // reselections; each SelectTemplate call for a ringing call attaches its own
+                    // handler.
                     call.ActiveCall.PropertyChanged -= handler;
                     // Rebinding goes through the dispatcher because call state events may arrive
                     // on another thread.

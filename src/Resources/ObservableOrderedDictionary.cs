@@ -101,18 +101,25 @@ namespace RalriRix.Resources
         public new void Remove(TValue item)
         {
             base.Remove(item);
-            // The key leaves the index only with the item it names, not with another item of the
-            // same key.
-            if (EqualityComparer<TValue>.Default.Equals(this[getKeyFunction(item)], item))
-                dictionary.Remove(getKeyFunction(item));
+            RemoveKeyOf(item);
         }
 
         public new void RemoveAt(int index)
         {
             TValue x = base[index];
             base.RemoveAt(index);
-            if (EqualityComparer<TValue>.Default.Equals(this[getKeyFunction(x)], x))
-                dictionary.Remove(getKeyFunction(x));
+            RemoveKeyOf(x);
+        }
+
+        /// <summary>
+        /// The key leaves the index only with the item it names, not with another item of the same
+        /// key.
+        /// </summary>
+        private void RemoveKeyOf(TValue item)
+        {
+            TKey key = getKeyFunction(item);
+            if (EqualityComparer<TValue>.Default.Equals(this[key], item))
+                dictionary.Remove(key);
         }
 
         /// <summary>

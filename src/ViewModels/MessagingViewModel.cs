@@ -515,7 +515,6 @@ namespace RalriRix.ViewModels
                 if (successCallback != null)
                     successCallback(i);
 
-                queueTimerActive = true;
                 queueTimer.Start();
             };
             queueTimer.Stop();
