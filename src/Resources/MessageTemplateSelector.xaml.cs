@@ -4,6 +4,7 @@ using RalriRix.API;
 using RalriRix.ViewModels;
 using System.ComponentModel;
 using System.Windows.Threading;
+using System.Runtime.CompilerServices;
 
 namespace RalriRix.Resources
 {
@@ -23,6 +24,11 @@ namespace RalriRix.Resources
         public DataTemplate OutgoingCallMessageTemplate { get; set; }
         public DataTemplate IncomingVoicemailMessageTemplate { get; set; }
         public DataTemplate IncomingSystemMessageTemplate { get; set; }
+
+        // Removes the handler that a container's last selection attached, so a container selected
+        // again (recycled or re-rendered) keeps one handler, for the message it now shows.
+        private static readonly ConditionalWeakTable<DependencyObject, System.Action> detachPrevious =
+            new ConditionalWeakTable<DependencyObject, System.Action>();
 
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
@@ -48,7 +54,13 @@ namespace RalriRix.Resources
                     
                 }
             };
+            if (detachPrevious.TryGetValue(container, out System.Action detach))
+            {
+                detach();
+                detachPrevious.Remove(container);
+            }
             viewModel.PropertyChanged += handler;
+            detachPrevious.Add(container, () => viewModel.PropertyChanged -= handler);
 
             MessageViewModel message = (MessageViewModel)item;
             // A call entry is checked before Message, so Message is only read when Call is null.
