@@ -74,7 +74,7 @@ namespace RalriRix {
             var payload = new Analytics.Payload();
             payload.ExceptionDescription = ex.ToString();
             payload.ExceptionFatal = e.IsTerminating;
-            payload.HitType = Analytics.Payload.T.Exception;
+            payload.HitType = Analytics.Payload.HitKind.Exception;
             // The report is started before the message box so that it is sent while the box is
             // open. The handler waits for both, as the process ends once it returns; the report
             // runs on the thread pool, so the wait needs no turn of the UI thread.

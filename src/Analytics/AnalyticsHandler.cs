@@ -76,7 +76,7 @@ namespace RalriRix.Analytics
          * Required string that specifies the hit type. Can currently accept one of the following values:
          * 'pageview', 'screenview', 'event', 'transaction', 'item', 'social', 'exception' or 'timing'
          */
-        public T HitType { get; set; }
+        public HitKind HitType { get; set; }
 
         /**
          * DH - Document Hostname
@@ -159,9 +159,9 @@ namespace RalriRix.Analytics
 
         /// <summary>
         /// The declared order is significant: the numeric value of each member is its index into
-        /// TNames.
+        /// HitKindNames.
         /// </summary>
-        public enum T
+        public enum HitKind
         {
             PageView,
             ScreenView,
@@ -174,11 +174,11 @@ namespace RalriRix.Analytics
         };
 
         /// <summary>
-        /// Each name must sit at the same index as its member in T, because BuildPayload indexes
+        /// Each name must sit at the same index as its member in HitKind, because BuildPayload indexes
         /// this array with (int)HitType. Reordering either list sends the wrong hit type, and
-        /// adding a member to T without a name here throws IndexOutOfRangeException.
+        /// adding a member to HitKind without a name here throws IndexOutOfRangeException.
         /// </summary>
-        public static string[] TNames = { "pageview", "screenview", "event", "transaction", "item", "social", "exception", "timing" };
+        public static string[] HitKindNames = { "pageview", "screenview", "event", "transaction", "item", "social", "exception", "timing" };
 
         /// <summary>
         /// Object initializers run after this constructor, so any field set at the call site
@@ -239,73 +239,73 @@ namespace RalriRix.Analytics
         /// still counts as set and is sent as an empty value.
         /// </summary>
         private static List<KeyValuePair<string, string>> BuildPayload(Payload payload) {
-            List<KeyValuePair<string, string>> Requests = new List<KeyValuePair<string, string>>
+            List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>
             {
                 new KeyValuePair<string, string>("v", payload.ProtocolVersion),
                 new KeyValuePair<string, string>("tid", payload.TrackingID),
                 new KeyValuePair<string, string>("cid", payload.ClientID),
-                new KeyValuePair<string, string>("t", Payload.TNames[(int)payload.HitType])
+                new KeyValuePair<string, string>("t", Payload.HitKindNames[(int)payload.HitType])
             };
 
             if (payload.DataSource != null)
-                Requests.Add(new KeyValuePair<string, string>("ds", payload.DataSource));
+                fields.Add(new KeyValuePair<string, string>("ds", payload.DataSource));
 
             if (payload.SessionControl != null)
-                Requests.Add(new KeyValuePair<string, string>("sc", payload.SessionControl));
+                fields.Add(new KeyValuePair<string, string>("sc", payload.SessionControl));
 
             // The constructor always fills this from the primary screen, so "sr" goes out on every
             // hit unless a caller sets it to null. Both axes are cast to int, which truncates:
             // 1366.4 by 768.0 becomes "1366x768".
             if (payload.ScreenResolution != null)
-                Requests.Add(new KeyValuePair<string, string>("sr", 
+                fields.Add(new KeyValuePair<string, string>("sr", 
                     ((int)payload.ScreenResolution.Value.X) + "x" + ((int)payload.ScreenResolution.Value.Y)));
 
             if (payload.UserLanguage != null)
-                Requests.Add(new KeyValuePair<string, string>("ul", payload.UserLanguage));
+                fields.Add(new KeyValuePair<string, string>("ul", payload.UserLanguage));
 
             if (payload.DocumentHostName != null)
-                Requests.Add(new KeyValuePair<string, string>("dh", payload.DocumentHostName));
+                fields.Add(new KeyValuePair<string, string>("dh", payload.DocumentHostName));
 
             if (payload.DocumentPath != null)
-                Requests.Add(new KeyValuePair<string, string>("dp", payload.DocumentPath));
+                fields.Add(new KeyValuePair<string, string>("dp", payload.DocumentPath));
 
             if (payload.DocumentTitle != null)
-                Requests.Add(new KeyValuePair<string, string>("dt", payload.DocumentTitle));
+                fields.Add(new KeyValuePair<string, string>("dt", payload.DocumentTitle));
 
             if (payload.ScreenName != null)
-                Requests.Add(new KeyValuePair<string, string>("cd", payload.ScreenName));
+                fields.Add(new KeyValuePair<string, string>("cd", payload.ScreenName));
 
             if (payload.LinkID != null)
-                Requests.Add(new KeyValuePair<string, string>("linkid", payload.LinkID));
+                fields.Add(new KeyValuePair<string, string>("linkid", payload.LinkID));
 
             if (payload.ApplicationName != null)
-                Requests.Add(new KeyValuePair<string, string>("an", payload.ApplicationName));
+                fields.Add(new KeyValuePair<string, string>("an", payload.ApplicationName));
 
             if (payload.ApplicationVersion != null)
-                Requests.Add(new KeyValuePair<string, string>("av", payload.ApplicationVersion));
+                fields.Add(new KeyValuePair<string, string>("av", payload.ApplicationVersion));
 
             if (payload.EventCategory != null)
-                Requests.Add(new KeyValuePair<string, string>("ec", payload.EventCategory));
+                fields.Add(new KeyValuePair<string, string>("ec", payload.EventCategory));
 
             if (payload.EventAction != null)
-                Requests.Add(new KeyValuePair<string, string>("ea", payload.EventAction));
+                fields.Add(new KeyValuePair<string, string>("ea", payload.EventAction));
 
             if (payload.EventLabel != null)
-                Requests.Add(new KeyValuePair<string, string>("el", payload.EventLabel));
+                fields.Add(new KeyValuePair<string, string>("el", payload.EventLabel));
 
             // EventValue holds an int, so the text is plain digits with no grouping: 5 becomes
             // "5".
             if (payload.EventValue != null)
-                Requests.Add(new KeyValuePair<string, string>("ev", payload.EventValue.ToString()));
+                fields.Add(new KeyValuePair<string, string>("ev", payload.EventValue.ToString()));
 
             if (payload.ExceptionDescription != null)
-                Requests.Add(new KeyValuePair<string, string>("exd", payload.ExceptionDescription));
+                fields.Add(new KeyValuePair<string, string>("exd", payload.ExceptionDescription));
 
             // The protocol expects a flag here, so true is written as "1" and false as "0".
             if (payload.ExceptionFatal != null)
-                Requests.Add(new KeyValuePair<string, string>("exf", payload.ExceptionFatal == true ? "1" : "0"));
+                fields.Add(new KeyValuePair<string, string>("exf", payload.ExceptionFatal == true ? "1" : "0"));
 
-            return Requests;
+            return fields;
         }
 
         private static HttpClient GetClient()
@@ -342,7 +342,7 @@ namespace RalriRix.Analytics
                 // guaranteed.
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Calling",
                     EventAction = "CallMade",
                     EventLabel = s.FreeCall ? "freecall" : "paidcall"
@@ -352,7 +352,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Calling",
                     EventAction = "CallReceived",
                     EventLabel = s.FreeCall ? "freecall" : "paidcall"
@@ -364,7 +364,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Messaging",
                     EventAction = "MessageSent",
                     EventLabel = s.Type == API.MessageType.MESSAGE_TYPE_IMAGE ? "image" : "text"
@@ -396,7 +396,7 @@ namespace RalriRix.Analytics
 
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Messaging",
                     EventAction = "MessageReceived",
                     EventLabel = label
@@ -408,7 +408,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Messaging",
                     EventAction = "MessageDeleted",
                     EventLabel = s.Type == API.MessageType.MESSAGE_TYPE_IMAGE ? "image" : "text"
@@ -420,7 +420,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Messaging",
                     EventAction = "ConversationDeleted",
                 });
@@ -433,7 +433,7 @@ namespace RalriRix.Analytics
                 // the contact.
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Contacts",
                     EventAction = "ContactRenamed"
                 });
@@ -442,7 +442,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Groups",
                     EventAction = "GroupCreated"
                 });
@@ -451,7 +451,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Groups",
                     EventAction = "GroupRenamed"
                 });
@@ -465,7 +465,7 @@ namespace RalriRix.Analytics
                 if (uv.HasFlag(API.Constants.UpdatedValues.FirstName))
                     GoogleAnalytics.POST(new Payload
                     {
-                        HitType = Payload.T.Event,
+                        HitType = Payload.HitKind.Event,
                         EventCategory = "Profile",
                         EventAction = "FirstNameChanged"
                     });
@@ -473,7 +473,7 @@ namespace RalriRix.Analytics
                 if (uv.HasFlag(API.Constants.UpdatedValues.LastName))
                     GoogleAnalytics.POST(new Payload
                     {
-                        HitType = Payload.T.Event,
+                        HitType = Payload.HitKind.Event,
                         EventCategory = "Profile",
                         EventAction = "LastNameChanged"
                     });
@@ -481,7 +481,7 @@ namespace RalriRix.Analytics
                 if (uv.HasFlag(API.Constants.UpdatedValues.Signature))
                     GoogleAnalytics.POST(new Payload
                     {
-                        HitType = Payload.T.Event,
+                        HitType = Payload.HitKind.Event,
                         EventCategory = "Profile",
                         EventAction = "SignatureChanged"
                     });
@@ -489,7 +489,7 @@ namespace RalriRix.Analytics
                 if (uv.HasFlag(API.Constants.UpdatedValues.Email))
                     GoogleAnalytics.POST(new Payload
                     {
-                        HitType = Payload.T.Event,
+                        HitType = Payload.HitKind.Event,
                         EventCategory = "Profile",
                         EventAction = "EmailChanged"
                     });
@@ -498,7 +498,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Profile",
                     EventAction = "PasswordChanged"
                 });
@@ -510,7 +510,7 @@ namespace RalriRix.Analytics
                 // t is passed through unchanged as the label; null leaves "el" out of the hit.
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Sessions",
                     EventAction = "Login",
                     EventLabel = t,
@@ -521,7 +521,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Sessions",
                     EventAction = "Logout",
                 });
@@ -531,7 +531,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Sessions",
                     EventAction = "SignUp",
                     EventLabel = t
@@ -542,7 +542,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Profile",
                     EventAction = "PhoneNumberObtained"
                 });
@@ -552,7 +552,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "Profile",
                     EventAction = "PhoneNumberReleased"
                 });
@@ -571,7 +571,7 @@ namespace RalriRix.Analytics
                 if ((bool)e.NewValue)
                     GoogleAnalytics.POST(new Payload
                     {
-                        HitType = Payload.T.ScreenView,
+                        HitType = Payload.HitKind.ScreenView,
                         ScreenName = s.ToString()
                     });
             };
@@ -580,7 +580,7 @@ namespace RalriRix.Analytics
             {
                 GoogleAnalytics.POST(new Payload
                 {
-                    HitType = Payload.T.Event,
+                    HitType = Payload.HitKind.Event,
                     EventCategory = "About",
                     EventAction = "SupportClicked"
                 });
@@ -598,7 +598,7 @@ namespace RalriRix.Analytics
         private void ScreenHandler(object sender, RoutedEventArgs args){
             GoogleAnalytics.POST(new Payload
             {
-                HitType = Payload.T.ScreenView,
+                HitType = Payload.HitKind.ScreenView,
                 ScreenName = args.OriginalSource.ToString()
             });
         }
