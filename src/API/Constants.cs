@@ -209,7 +209,7 @@ namespace RalriRix.API
             {
                 Dictionary<string, object> dictionary = new Dictionary<string, object>();
                 // 1 selects the default greeting on the service.
-                dictionary["voicemail_type"] = 1;
+                dictionary["voicemail_type"] = (int)VoicemailType.VOICEMAIL_TYPE_ON_DEFAULT;
                 string data = JsonConvert.SerializeObject(dictionary);
                 response = await PUT($"users/{WebUtility.UrlEncode(AppInfo.Instance.Username)}/phone/voice/voicemail", null, data, false);
             }
@@ -220,7 +220,7 @@ namespace RalriRix.API
 
                 Dictionary<string, object> dictionary = new Dictionary<string, object>();
                 // 2 selects a custom greeting, sent in the json part alongside the upload.
-                dictionary["voicemail_type"] = 2;
+                dictionary["voicemail_type"] = (int)VoicemailType.VOICEMAIL_TYPE_ON_CUSTOM;
                 string data = JsonConvert.SerializeObject(dictionary);
 
                 // The boundary must not occur inside the WAV bytes or the JSON, or the server
@@ -231,20 +231,20 @@ namespace RalriRix.API
                 byte[] part1 = Encoding.UTF8.GetBytes("Content-Disposition: form-data; name=\"json\"\r\n\r\n" + data);
                 byte[] part3 = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
                 byte[] part2Header = Encoding.UTF8.GetBytes("Content-Disposition: form-data; name=\"upload\"; filename=\"file\"\r\nContent-Type: application/octet-stream\r\n\r\n");
-                var part2 = new MemoryStream();
+                var body = new MemoryStream();
                 // Order gives: boundary, json part, boundary, upload part headers, raw WAV bytes,
                 // closing boundary with trailing "--".
-                part2.Write(header, 0, header.Length);
-                part2.Write(part1, 0, part1.Length);
-                part2.Write(footer, 0, footer.Length);
-                part2.Write(part2Header, 0, part2Header.Length);
-                part2.Write(voicemailWAVBinary, 0, voicemailWAVBinary.Length);
-                part2.Write(part3, 0, part3.Length);
-                byte[] content = part2.ToArray();
-                part2.Close();
+                body.Write(header, 0, header.Length);
+                body.Write(part1, 0, part1.Length);
+                body.Write(footer, 0, footer.Length);
+                body.Write(part2Header, 0, part2Header.Length);
+                body.Write(voicemailWAVBinary, 0, voicemailWAVBinary.Length);
+                body.Write(part3, 0, part3.Length);
+                byte[] content = body.ToArray();
+                body.Close();
 
-                HttpClient func = GetClient();
-                func.BaseAddress = new Uri(AppInfo.Instance.BaseURL);
+                HttpClient client = GetClient();
+                client.BaseAddress = new Uri(AppInfo.Instance.BaseURL);
                 String myURL = "users/" + WebUtility.UrlEncode(AppInfo.Instance.Username) + "/phone/voice/voicemail";
                 var myParams = new Dictionary<String, String>();
 
@@ -259,7 +259,7 @@ namespace RalriRix.API
                 // Disables the Expect: 100-continue handshake so the whole body is sent at once.
                 req.Headers.ExpectContinue = false;
 
-                response = await func.SendAsync(req, HttpCompletionOption.ResponseContentRead);
+                response = await client.SendAsync(req, HttpCompletionOption.ResponseContentRead);
             }
             else
             {
