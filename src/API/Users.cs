@@ -104,20 +104,20 @@ namespace RalriRix.API
             string json = await response.Content.ReadAsStringAsync();
 
             JArray groupsData = (JArray)JsonConvert.DeserializeObject(json);
-            foreach (var contactData in groupsData)
+            foreach (var groupData in groupsData)
             {
-                dynamic contact = JsonConvert.DeserializeObject(contactData.ToString());
+                dynamic group = JsonConvert.DeserializeObject(groupData.ToString());
 
                 // couldn't possibly have no members
-                if (contact.members.Count == 0)
+                if (group.members.Count == 0)
                 {
                     continue;
                 }
 
-                Contact model = new Contact((string)contact.contact_value, ContactType.CONTACT_TYPE_GROUP);
+                Contact model = new Contact((string)group.contact_value, ContactType.CONTACT_TYPE_GROUP);
 
                 // A group's display name comes from its title, not from a name field.
-                model.Name = (string)contact.title;
+                model.Name = (string)group.title;
 
                 Contact cachedContact = await Contacts.Instance.Get(model.ContactValue);
                 if (cachedContact != null)
@@ -131,7 +131,7 @@ namespace RalriRix.API
 
                 // The full member list from the server is passed to UpdateGroup in one call.
                 List<GroupMember> members = new List<GroupMember>();
-                foreach (var member in contact.members)
+                foreach (var member in group.members)
                 {
                     members.Add(new GroupMember(
                         model.ContactValue,
@@ -181,9 +181,9 @@ namespace RalriRix.API
             {
                 string url = "users/" + WebUtility.UrlEncode(AppInfo.Instance.Username) + "/groups/" + WebUtility.UrlEncode(Utilities.FormatContactValueForAPI(contact.ContactValue));
 
-                Dictionary<string, object> parameters1 = new Dictionary<string, object>();
-                parameters1["title"] = contact.Name;
-                string postData = JsonConvert.SerializeObject(parameters1);
+                Dictionary<string, object> parameters = new Dictionary<string, object>();
+                parameters["title"] = contact.Name;
+                string postData = JsonConvert.SerializeObject(parameters);
                 response = await PATCH(url, null, postData);
             } else
             {
@@ -231,22 +231,22 @@ namespace RalriRix.API
 
             string url = "users/" + WebUtility.UrlEncode(AppInfo.Instance.Username) + "/groups";
 
-            Dictionary<string, object> parameters1 = new Dictionary<string, object>();
-            parameters1["title"] = title;
+            Dictionary<string, object> parameters = new Dictionary<string, object>();
+            parameters["title"] = title;
 
             // create array of objects for each member
-            List<Dictionary<string, object>> parameters2 = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> memberParameters = new List<Dictionary<string, object>>();
 
             foreach(var member in members)
             {
-                parameters2.Add(new Dictionary<string, object>{
+                memberParameters.Add(new Dictionary<string, object>{
                     {"contact_value", Utilities.FormatContactValueForAPI(member.ContactValue) },
                     {"contact_type", member.ContactType }
                 });
             }
-            parameters1["members"] = parameters2;
+            parameters["members"] = memberParameters;
 
-            string postData = JsonConvert.SerializeObject(parameters1);
+            string postData = JsonConvert.SerializeObject(parameters);
             HttpResponseMessage response = await POST(url, null, postData);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
@@ -327,11 +327,11 @@ namespace RalriRix.API
 
             string url = "users/" + WebUtility.UrlEncode(AppInfo.Instance.Username) + "/groups/" + WebUtility.UrlEncode(Utilities.FormatContactValueForAPI(conversationContactValue)) + "/members";
 
-            Dictionary<string, object> parameters1 = new Dictionary<string, object>();
-            parameters1["member"] = new Dictionary<string, object>() {
+            Dictionary<string, object> parameters = new Dictionary<string, object>();
+            parameters["member"] = new Dictionary<string, object>() {
                 { "contact_value", Utilities.FormatContactValueForAPI(memberContactValue) }, { "contact_type", memberContactType }
             };
-            string postData = JsonConvert.SerializeObject(parameters1);
+            string postData = JsonConvert.SerializeObject(parameters);
             // Members are invited through PATCH on the members collection, with a single member
             // object in the body.
             HttpResponseMessage response = await PATCH(url, null, postData);
