@@ -82,7 +82,7 @@ namespace RalriRix {
 
             // MessageBox must run on the UI thread, and the exception may have come from another
             // thread.
-            Dispatcher.Invoke((Action)delegate {
+            Dispatcher.Invoke(delegate {
                 MessageBox.Show(ex.ToString(), "Uncaught Exception", MessageBoxButton.OK, MessageBoxImage.Error);
             });
 

@@ -388,8 +388,8 @@ namespace RalriRix
             
             if (webCamSetting != null)
             {
-                foreach (DsDevice _Device in MultimediaUtil.VideoInputDevices)
-                    { if(_Device.Name == webCamSetting) WebCam = _Device; }
+                foreach (DsDevice device in MultimediaUtil.VideoInputDevices)
+                    { if(device.Name == webCamSetting) WebCam = device; }
                 webCamSetting = null;
             }
         }

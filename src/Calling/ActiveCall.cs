@@ -79,7 +79,7 @@ namespace RalriRix.Calling
             }
             set
             {
-                if ((object)remote != (object)value)
+                if (remote != value)
                 {
                     NotifyPropertyChanging("Remote");
                     remote = value;

@@ -6,9 +6,7 @@ namespace RalriRix.Calling
         {
             // Normalized before API formatting, so the URI user part matches what incoming calls
             // normalize to.
-            var tmp = Models.Utilities.FormatContactValueForAPI(Models.Utilities.NormalizeContactValue(contactValue));
-
-            return "sip:" + tmp + "@" + AppInfo.Instance.SIPHost;
+            return "sip:" + Models.Utilities.FormatContactValueForAPI(Models.Utilities.NormalizeContactValue(contactValue)) + "@" + AppInfo.Instance.SIPHost;
         }
     }
 }
