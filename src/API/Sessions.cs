@@ -33,12 +33,12 @@ namespace RalriRix.API
             if (AppInfo.Instance.SessionID != null)
                 throw new ArgumentException("Error: Already logged into session " + AppInfo.Instance.SessionID);
 
-            const string API = "sessions";
+            const string url = "sessions";
             var data = new Dictionary<string, string>();
             data.Add("username", username);
             data.Add("password", password);
 
-            var response = await POST(API, data);
+            var response = await POST(url, data);
             switch (response.StatusCode)
             {
                 case HttpStatusCode.OK:
@@ -69,13 +69,13 @@ namespace RalriRix.API
             // Same rule as Login: a stored session ID must be cleared by logging out first.
             if (AppInfo.Instance.SessionID != null)
                 throw new ArgumentException("Error: Already logged into session " + AppInfo.Instance.SessionID);
-            const string API = "sessions/facebook";
+            const string url = "sessions/facebook";
             var data = new Dictionary<string, string>();
             data.Add("facebook_id", userID);
             data.Add("facebook_token", accessToken);
             data.Add("remember", "1");
 
-            var response = await POST(API, data);
+            var response = await POST(url, data);
             switch (response.StatusCode)
             {
                 case HttpStatusCode.OK:
@@ -110,7 +110,7 @@ namespace RalriRix.API
         /// </summary>
         public static async Task Logout()
         {
-            const string API = "sessions";
+            const string url = "sessions";
             HttpResponseMessage response = null;
 
             // A failed DELETE is swallowed and a 400 reply is tolerated, so local logout still
@@ -118,7 +118,7 @@ namespace RalriRix.API
             // non-success status throws here, before anything local is wiped.
             try
             {
-                response = await DELETE(API);
+                response = await DELETE(url);
             }
             catch (Exception)
             {
@@ -175,11 +175,11 @@ namespace RalriRix.API
             if (AppInfo.Instance.SessionID == null)
                 throw new ArgumentException("Error: Not logged in");
 
-            string API = "users/" + WebUtility.UrlEncode(AppInfo.Instance.Username) + "/phone";
+            string url = "users/" + WebUtility.UrlEncode(AppInfo.Instance.Username) + "/phone";
             var data = new Dictionary<string, string>();
             data["area_code"] = areaCode;
 
-            var response = await PUT(API, data);
+            var response = await PUT(url, data);
             response.EnsureSuccessStatusCode();
             string content = await response.Content.ReadAsStringAsync();
 
@@ -211,9 +211,9 @@ namespace RalriRix.API
             if (AppInfo.Instance.SessionID == null)
                 throw new ArgumentException("Error: Not logged in");
 
-            string API = "users/" + WebUtility.UrlEncode(AppInfo.Instance.Username) + "/phone";
+            string url = "users/" + WebUtility.UrlEncode(AppInfo.Instance.Username) + "/phone";
 
-            var response = await DELETE(API);
+            var response = await DELETE(url);
             string content = await response.Content.ReadAsStringAsync();
             dynamic json = JsonConvert.DeserializeObject(content);
             // The threshold error is checked before EnsureSuccessStatusCode so that it reaches the
@@ -253,7 +253,7 @@ namespace RalriRix.API
             // or returns an error status.
             AppInfo.Instance.Username = username;
 
-            string API = "users/" + WebUtility.UrlEncode(username);
+            string url = "users/" + WebUtility.UrlEncode(username);
             var data = new Dictionary<string, string>();
             data["password"] = password;
             data["email"] = email;
@@ -271,7 +271,7 @@ namespace RalriRix.API
                 data["gender"] = gender.ToString();
             }
 
-            var response = await PUT(API, data);
+            var response = await PUT(url, data);
             // Only the four known error codes map to a status. A 400 with any other code falls
             // through to EnsureSuccessStatusCode and throws.
             if (response.StatusCode == HttpStatusCode.BadRequest)
@@ -315,7 +315,7 @@ namespace RalriRix.API
 
         public static async Task<SignUpStatus> FacebookSignUp(string username, string email, string facebookID, string facebookAccessToken, string firstName, string lastName)
         {
-            string API = "users/" + WebUtility.UrlEncode(username);
+            string url = "users/" + WebUtility.UrlEncode(username);
             var data = new Dictionary<string, string>();
             data["facebook_id"] = facebookID;
             data["facebook_token"] = facebookAccessToken;
@@ -323,7 +323,7 @@ namespace RalriRix.API
             data["first_name"] = firstName;
             data["last_name"] = lastName;
 
-            var response = await PUT(API, data);
+            var response = await PUT(url, data);
             // These error codes are mapped the same way as in SignUp. Unknown 400 codes throw at
             // EnsureSuccessStatusCode.
             if (response.StatusCode == HttpStatusCode.BadRequest)
@@ -364,14 +364,14 @@ namespace RalriRix.API
 
         public static async Task<string> GetAvailableUsername(string baseName)
         {
-            const string API = "users/suggestions";
+            const string url = "users/suggestions";
             var data = new Dictionary<string, string>();
             // The body is serialized by hand as {"base_names":["<baseName>"]}. The form dictionary
             // is left empty.
             var jsonData = new Dictionary<string, object>() { { "base_names", new List<string>() { baseName } } };
             string content = JsonConvert.SerializeObject(jsonData);
 
-            var response = await POST(API, data, content);
+            var response = await POST(url, data, content);
 
             // A 404 means there is no suggestion, and the base name is returned unchanged.
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -390,13 +390,13 @@ namespace RalriRix.API
         /// </summary>
         public static async Task ForgotPassword(string email)
         {
-            string API = "password_forgot";
+            string url = "password_forgot";
             var data = new Dictionary<string, string>();
             Dictionary<string, object> jsonData = new Dictionary<string, object>();
             jsonData.Add("email", email);
             var content = Newtonsoft.Json.JsonConvert.SerializeObject(jsonData);
 
-            var result = await POST(API, data, content);
+            var result = await POST(url, data, content);
             result.EnsureSuccessStatusCode();
         }
     }
