@@ -46,7 +46,7 @@ namespace RalriRix.Models {
         }
 
         [JsonProperty("message_direction")]
-        public int Direction { set { IsOutgoing = (value == 2); } }
+        public int Direction { set { IsOutgoing = (value == (int)MessageDirection.MESSAGE_DIRECTION_OUT); } }
 
         [Column]
         public bool IsOutgoing {
@@ -205,24 +205,24 @@ namespace RalriRix.Models {
             get {
                 // Each access opens its own context, so the returned entity is detached once the
                 // context is disposed.
-                using (var txtn = new RalriRixDataContext(trackWrites: true)) {
+                using (var context = new RalriRixDataContext(trackWrites: true)) {
                     if (ContactType == ContactType.CONTACT_TYPE_GROUP && GroupMemberContactName != null) {
                         // slow path... we don't have the real name of the user. try to find them by sever side
                         // contact value. can't join on group_member- contact_name because it is not unique...
-                        var groupContactValues = from gm in txtn.GroupMembers
+                        var groupContacts = from gm in context.GroupMembers
                                                  where gm.ContactValue == this.ContactValue
-                                                 join member in txtn.Contacts on gm.MemberContactValue equals member.ContactValue
+                                                 join member in context.Contacts on gm.MemberContactValue equals member.ContactValue
                                                  into contacts from contact in contacts
                                                  select contact;
                         // Two members of this group may share the name; either one carries it, so the
                         // first is taken.
-                        var result = (from c in groupContactValues where c.Name == GroupMemberContactName select c).FirstOrDefault();
+                        var result = (from c in groupContacts where c.Name == GroupMemberContactName select c).FirstOrDefault();
                         // Falls through to the plain contact value lookup when no group member
                         // matches the name.
                         if (result != null) return result;
                     }
 
-                    var initialResult = (from c in txtn.Contacts where c.ContactValue == this.ContactValue select c)
+                    var initialResult = (from c in context.Contacts where c.ContactValue == this.ContactValue select c)
                         .SingleOrDefault();
                     // When no stored contact matches, a new unsaved Contact is built from this
                     // message's value and type, so callers never get null.
@@ -235,9 +235,9 @@ namespace RalriRix.Models {
             get {
                 // Tracking is off because the result is only read; an entity loaded this way
                 // cannot be submitted through this context.
-                using (var txtn = new RalriRixDataContext(trackWrites: false)) {
+                using (var context = new RalriRixDataContext(trackWrites: false)) {
                     // Throws if more than one conversation has the same contact value.
-                    return (from c in txtn.Conversations where c.ContactValue == this.ContactValue select c)
+                    return (from c in context.Conversations where c.ContactValue == this.ContactValue select c)
                         .SingleOrDefault();
                 }
             }
