@@ -114,18 +114,18 @@ namespace RalriRix.Models
 
             this.BindToEvent("new_message", async data =>
             {
-                dynamic obj = JsonConvert.DeserializeObject(data);
-                string title = (string)obj.title;
-                string message = (string)obj.message;
+                dynamic json = JsonConvert.DeserializeObject(data);
+                string title = (string)json.title;
+                string message = (string)json.message;
 
                 await API.Messaging.Refresh();
             });
 
             this.BindToEvent("alert", async data =>
             {
-                dynamic obj = JsonConvert.DeserializeObject(data);
-                string title = (string)obj.title;
-                string message = (string)obj.message;
+                dynamic json = JsonConvert.DeserializeObject(data);
+                string title = (string)json.title;
+                string message = (string)json.message;
 
                 // An alert belongs to no conversation: its title stands where a contact's name does.
                 await AddNotification(new Views.Notification(new Contact() { Name = title }, message));

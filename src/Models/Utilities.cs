@@ -143,10 +143,10 @@ namespace RalriRix.Models
 
         public static bool IsNumber(string number)
         {
-            long num;
+            long parsed;
             // Brackets, dashes, spaces, '#' and '*' are removed before parsing. A value that is
             // empty after this, or has more digits than fits in a long, is not a number.
-            return Int64.TryParse(number.Replace("(", "").Replace(")", "").Replace("-", "").Replace(" ", "").Replace("#", "").Replace("*", ""), out num);
+            return Int64.TryParse(number.Replace("(", "").Replace(")", "").Replace("-", "").Replace(" ", "").Replace("#", "").Replace("*", ""), out parsed);
         }
 
         public static bool IsValid(string contactValue)
