@@ -346,8 +346,7 @@ namespace RalriRix.Models
                     var contact = dataContext.Contacts.SingleOrDefault(c => c.ContactValue == ContactValue);
                     if (contact == null)
                     {
-                        Contact tempContact = new Contact(ContactValue, ContactType);
-                        return tempContact;
+                        return new Contact(ContactValue, ContactType);
                     }
                     return contact;
                 }
@@ -361,8 +360,7 @@ namespace RalriRix.Models
                 using(var dataContext = new RalriRixDataContext(true))
                 {
                     // This returns null when no conversation matches the contact value.
-                    var conversation = dataContext.Conversations.SingleOrDefault(c => c.ContactValue == ContactValue);
-                    return conversation;
+                    return dataContext.Conversations.SingleOrDefault(c => c.ContactValue == ContactValue);
                 }
             }
         }

@@ -230,16 +230,14 @@ namespace RalriRix.Models {
             using (RalriRixDataContext context = new RalriRixDataContext(true)) {
                 // ToList loads the rows before the context is disposed. Later lazy loads on these
                 // objects cannot use this context.
-                List<Conversation> conversations = context.Conversations.ToList();
-                return conversations;
+                return context.Conversations.ToList();
             }
         }
 
         public Task<List<Conversation>> ListAsync() {
             return Task.Run<List<Conversation>>(() => {
                 using (RalriRixDataContext context = new RalriRixDataContext(true)) {
-                    List<Conversation> conversations = context.Conversations.ToList();
-                    return conversations;
+                    return context.Conversations.ToList();
                 }
             });
         }

@@ -92,8 +92,7 @@ namespace RalriRix.Models
                 {
                     // Unlike Conversation.Contact, this returns null when the member is not a
                     // stored contact.
-                    var results = context.Contacts.SingleOrDefault(c => c.ContactValue == this.MemberContactValue);
-                    return results;
+                    return context.Contacts.SingleOrDefault(c => c.ContactValue == this.MemberContactValue);
                 }
             }
         }
@@ -108,8 +107,7 @@ namespace RalriRix.Models
                 using (var context = new RalriRixDataContext(true))
                 {
                     // Returns null if the group conversation row does not exist.
-                    var results = context.Conversations.SingleOrDefault(c => c.ContactValue == this.ContactValue);
-                    return results;
+                    return context.Conversations.SingleOrDefault(c => c.ContactValue == this.ContactValue);
                 }
             }
         }
