@@ -41,10 +41,9 @@ namespace RalriRix.ViewModels
             // key is the message ID when there is one and otherwise the call ID.
             Messages = new ObservableOrderedDictionary<long, MessageViewModel>(mvm => mvm.Message != null ? mvm.Message.ID : mvm.Call.ID);
             Calls = new ObservableOrderedDictionary<long, MessageViewModel>(mvm => mvm.Message != null ? mvm.Message.ID : mvm.Call.ID);
-            System.Windows.Threading.Dispatcher uiDispatcher = System.Windows.Application.Current.Dispatcher;
             // EnableCollectionSynchronization belongs on the UI thread. It is queued there so the
             // constructor can run on any thread.
-            uiDispatcher.BeginInvoke((Action)(() =>
+            System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 BindingOperations.EnableCollectionSynchronization(Conversations, conversationsLock);
                 BindingOperations.EnableCollectionSynchronization(Calls, callsLock);
@@ -511,9 +510,9 @@ namespace RalriRix.ViewModels
                     successCallback = item.Item2;
                 }
 
-                var i = await completeSendMessage(msg);
+                var sent = await completeSendMessage(msg);
                 if (successCallback != null)
-                    successCallback(i);
+                    successCallback(sent);
 
                 queueTimer.Start();
             };
@@ -670,7 +669,7 @@ namespace RalriRix.ViewModels
                         // Messages are inserted one by one at the front, so they must come newest
                         // first for the thread to end up in ascending time order. Each new head
                         // points to the old head.
-                        foreach (var msg in oldMessages) // Insert at the back
+                        foreach (var msg in oldMessages)
                         {
                             MessageViewModel mvm = new MessageViewModel(msg) { Contact = CurrentContact };
                             var second = Messages.FirstOrDefault();
@@ -696,8 +695,7 @@ namespace RalriRix.ViewModels
 
             // Load from server
             Message start_msg = Messages.FirstOrDefault(mvm => mvm.Message != null)?.Message;
-            int count = await Messaging.LoadOlderMessages(contactValue, start_msg, limit);
-            return count;
+            return await Messaging.LoadOlderMessages(contactValue, start_msg, limit);
         }
 
         #region GUI Triggers
@@ -940,9 +938,9 @@ namespace RalriRix.ViewModels
                             }
                         }
                     }
-                    foreach (var n in newestAdded)
+                    foreach (var contactValue in newestAdded)
                     {
-                        var cvm = Conversations[n];
+                        var cvm = Conversations[contactValue];
                         if (cvm != null)
                         {
                             await cvm.RefreshConversation();
@@ -1106,12 +1104,12 @@ namespace RalriRix.ViewModels
                             }
                         }
                     }
-                    foreach (var n in newestAdded)
+                    foreach (var contactValue in newestAdded)
                     {
                         ConversationViewModel cvm;
                         lock (conversationsLock)
                         {
-                            cvm = Conversations[n];
+                            cvm = Conversations[contactValue];
                             int oldLoc = Conversations.IndexOf(cvm);
                             if (oldLoc != 0) Conversations.Move(oldLoc, 0);
                         }
