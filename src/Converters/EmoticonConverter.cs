@@ -40,7 +40,7 @@ namespace RalriRix.Converters
                 {
                     int index = 0;
                     // Every address in the piece becomes a link, with the text around it kept.
-                    foreach (Match match in new Regex(@"(https?|ftp):\/\/[^\s\/\$\.\?#]+\.[^\s]+", RegexOptions.IgnoreCase).Matches((string)single))
+                    foreach (Match match in new Regex(@"(https?|ftp):\/\/[^\s\/\$\.\?#]+\.[^\s]+", RegexOptions.IgnoreCase).Matches(single))
                     {
                         if (match.Index > index)
                         {
@@ -58,9 +58,9 @@ namespace RalriRix.Converters
 
                     // This adds the text after the last link, or the whole piece when nothing
                     // matched.
-                    if (index < (single as string).Length)
+                    if (index < single.Length)
                     {
-                        paragraph.Inlines.Add((single as string).Substring(index));
+                        paragraph.Inlines.Add(single.Substring(index));
                     }
                 }
             }

@@ -45,8 +45,7 @@ namespace RalriRix.Resources
             if (call.ActiveCall.State == ActiveCall.CallState.Incoming)
                 call.ActiveCall.PropertyChanged += handler;
 
-            ActiveCall.CallState state = call.ActiveCall.State;
-            return state == ActiveCall.CallState.Incoming ?  
+            return call.ActiveCall.State == ActiveCall.CallState.Incoming ?  
                 IncomingCallTemplate : ActiveCallTemplate;
         }
     }

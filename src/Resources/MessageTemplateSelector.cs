@@ -62,36 +62,35 @@ namespace RalriRix.Resources
             viewModel.PropertyChanged += handler;
             detachPrevious.Add(container, () => viewModel.PropertyChanged -= handler);
 
-            MessageViewModel message = (MessageViewModel)item;
             // A call entry is checked before Message, so Message is only read when Call is null.
-            if (message.Call != null)
+            if (viewModel.Call != null)
             {
                 return viewModel.Call.IsOutgoing ?
                     OutgoingCallMessageTemplate : IncomingCallMessageTemplate;
             }
-            else if (message.Message.Type == MessageType.MESSAGE_TYPE_IMAGE)
+            else if (viewModel.Message.Type == MessageType.MESSAGE_TYPE_IMAGE)
             {
-                return message.Message.IsOutgoing ?
+                return viewModel.Message.IsOutgoing ?
                     OutgoingImageMessageTemplate : IncomingImageMessageTemplate;
             }
-            else if (message.Message.Type == MessageType.MESSAGE_TYPE_VOICEMAIL)
+            else if (viewModel.Message.Type == MessageType.MESSAGE_TYPE_VOICEMAIL)
             {
                 // Outgoing voicemail and system messages fall back to the plain outgoing text
                 // bubble.
-                return message.Message.IsOutgoing ?
+                return viewModel.Message.IsOutgoing ?
                     OutgoingTextMessageTemplate : IncomingVoicemailMessageTemplate;
             }
-            else if (message.Message.Type == MessageType.MESSAGE_TYPE_SYSTEM)
+            else if (viewModel.Message.Type == MessageType.MESSAGE_TYPE_SYSTEM)
             {
-                return message.Message.IsOutgoing ?
+                return viewModel.Message.IsOutgoing ?
                     OutgoingTextMessageTemplate : IncomingSystemMessageTemplate;
             }
-            else if (message.Message.IsOutgoing)
-                return message.HasFollowing ? 
+            else if (viewModel.Message.IsOutgoing)
+                return viewModel.HasFollowing ? 
                     SequenceOutgoingTextMessageTemplate : OutgoingTextMessageTemplate; 
             // Only plain text messages use HasFollowing; images, calls, voicemail and system
             // messages keep one template either way.
-            return message.HasFollowing ? 
+            return viewModel.HasFollowing ? 
                 SequenceIncomingTextMessageTemplate : IncomingTextMessageTemplate;
         }
     }
