@@ -34,18 +34,18 @@ namespace RalriRix.Views
 
         private void KeypadButton_Click(object sender, RoutedEventArgs e)
         {
-            string val = (string)((Button)sender).Tag;
+            string digits = (string)((Button)sender).Tag;
             if (MessagingViewModel.Instance.CurrentCall != null)
             {
-                MessagingViewModel.Instance.CurrentCall.ActiveCall.Dial(val);
+                MessagingViewModel.Instance.CurrentCall.ActiveCall.Dial(digits);
             }
         }
 
         private void DialButton_Click(object sender, RoutedEventArgs e)
         {
-            char val = ((string)((Button)sender).Tag)[0];
-            this.currentNumber += val;
-            NumberTextbox.Text = formatter.InputDigit(val);
+            char digit = ((string)((Button)sender).Tag)[0];
+            this.currentNumber += digit;
+            NumberTextbox.Text = formatter.InputDigit(digit);
         }
 
         private async void CurrentNumber_TextChanged(object sender, TextChangedEventArgs e)
@@ -57,34 +57,34 @@ namespace RalriRix.Views
                 // Counts only the digits before the caret, so the caret can be put back after the
                 // same digit once the text is reformatted.
                 this.currentNumberPosition = this.NumberTextbox.Text.Take(this.NumberTextbox.CaretIndex).Count(c => char.IsNumber(c));
-                string newVal = string.Join(string.Empty, NumberTextbox.Text.Where(c => char.IsNumber(c)));
+                string digits = string.Join(string.Empty, NumberTextbox.Text.Where(c => char.IsNumber(c)));
 
                 // If the caret sits just before a separator the formatter inserted, a backspace
                 // removed only that separator and no digit changed. The digit before it is dropped
                 // instead so the key still has an effect; for example, with "(555) 1" and the
                 // caret after ")", the last 5 is removed.
-                if (caretLocation < currentText.Length && (bool)"() -".Contains(currentText[caretLocation]) && currentNumberPosition > 0)
+                if (caretLocation < currentText.Length && "() -".Contains(currentText[caretLocation]) && currentNumberPosition > 0)
                 {
                     //user just deleted something with the backspace key
-                    newVal = newVal.Substring(0, currentNumberPosition - 1) + newVal.Substring(currentNumberPosition);
+                    digits = digits.Substring(0, currentNumberPosition - 1) + digits.Substring(currentNumberPosition);
                     currentNumberPosition--;
                 }
 
-                this.currentNumber = newVal;
+                this.currentNumber = digits;
                 // The formatter keeps its own state, so it is cleared and every digit is fed
                 // again; feeding only the new digit would break on edits in the middle of the
                 // text.
                 formatter.Clear();
-                string nt = "";
+                string formatted = "";
                 foreach (char c in this.currentNumber)
                 {
-                    nt = formatter.InputDigit(c);
+                    formatted = formatter.InputDigit(c);
                 }
                 // Stored before Text is assigned: that assignment raises this handler again, and
                 // the match against currentText on entry stops the loop.
-                this.currentText = nt;
+                this.currentText = formatted;
                 i = 0;
-                NumberTextbox.Text = nt;
+                NumberTextbox.Text = formatted;
                 // Walks the formatted text until currentNumberPosition digits have been passed,
                 // counting separators along the way. That count becomes the caret index; for
                 // example, position 3 in "(555) 123" gives 4, just after the third 5.
@@ -134,8 +134,8 @@ namespace RalriRix.Views
                     {
                         // Parse throws on input it cannot read, such as too few digits. The empty
                         // catch leaves every status hidden in that case.
-                        PhoneNumber num = PhoneNumberUtil.GetInstance().Parse(this.currentNumber, "US");
-                        if (PhoneNumberUtil.GetInstance().GetRegionCodeForNumber(num) == "US" || PhoneNumberUtil.GetInstance().GetRegionCodeForNumber(num) == "CA")
+                        PhoneNumber phoneNumber = PhoneNumberUtil.GetInstance().Parse(this.currentNumber, "US");
+                        if (PhoneNumberUtil.GetInstance().GetRegionCodeForNumber(phoneNumber) == "US" || PhoneNumberUtil.GetInstance().GetRegionCodeForNumber(phoneNumber) == "CA")
                         {
                             this.RateText.Visibility = System.Windows.Visibility.Visible;
                             // Awaited while typing goes on, so a reply counts only while its
@@ -165,9 +165,7 @@ namespace RalriRix.Views
             Contact c = await RalriRix.Models.Contacts.Instance.Get(contactValue);
             if (c == null)
             {
-                string val = contactValue;
-
-                c = new RalriRix.Models.Contact(val);
+                c = new RalriRix.Models.Contact(contactValue);
                 await RalriRix.Models.Contacts.Instance.Add(c);
             }
 
@@ -223,13 +221,13 @@ namespace RalriRix.Views
             if (this.currentNumber.Length > 0)
             {
                 this.currentNumber = this.currentNumber.Substring(0, this.currentNumber.Length - 1);
-                string nt = "";
+                string formatted = "";
                 formatter.Clear();
                 foreach (char c in this.currentNumber)
                 {
-                    nt = formatter.InputDigit(c);
+                    formatted = formatter.InputDigit(c);
                 }
-                NumberTextbox.Text = nt;
+                NumberTextbox.Text = formatted;
             }
         }
 
@@ -239,9 +237,7 @@ namespace RalriRix.Views
             {
                 if (Models.Utilities.IsValid(this.currentNumber))
                 {
-                    string val = this.currentNumber;
-
-                    Contact c = new RalriRix.Models.Contact(val);
+                    Contact c = new RalriRix.Models.Contact(this.currentNumber);
                     await RalriRix.Models.Contacts.Instance.Add(c);
                     // Looked up by the raw digits, not a normalized value. The null check covers a
                     // contact stored under a different key.
