@@ -29,8 +29,8 @@ namespace RalriRix.Converters
             if ((DateTime)value == DateTime.MinValue)
                 return "";
 
-            // utcNow is a DateTime in the user's time zone
-            var utcNow = DateTime.UtcNow + TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+            // localNow is a DateTime in the user's time zone
+            var localNow = DateTime.UtcNow + TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
 
             DateTime localValue = (DateTime)value;
 
@@ -43,11 +43,11 @@ namespace RalriRix.Converters
 
             // The branches below count calendar days: late yesterday evening seen this morning is
             // Yesterday, and two calendar days ago shows the weekday.
-            TimeSpan delta = utcNow.Date - localValue.Date;
+            TimeSpan delta = localNow.Date - localValue.Date;
 
             // The year test comes first, so anything from a different calendar year gets a full
             // date even if it is only hours old.
-            if (localValue.Year != utcNow.Year)
+            if (localValue.Year != localNow.Year)
             {
                 return localValue.ToString("h:mm ") + localValue.ToString("tt").ToLower() + localValue.ToString (" MMMM d, yyyy");
             }
@@ -96,8 +96,8 @@ namespace RalriRix.Converters
             if ((DateTime)value == DateTime.MinValue)
                 return "";
 
-            // utcNow is a DateTime in the user's time zone
-            var utcNow = DateTime.UtcNow + TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+            // localNow is a DateTime in the user's time zone
+            var localNow = DateTime.UtcNow + TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
 
             DateTime localValue = (DateTime)value;
 
@@ -110,7 +110,7 @@ namespace RalriRix.Converters
 
             // The only choice here is whether to show the year. The date is shown for every input,
             // including today.
-            if (localValue.Year != utcNow.Year)
+            if (localValue.Year != localNow.Year)
             {
                 return localValue.ToString("MMMM d, yyyy");
             }
@@ -144,8 +144,8 @@ namespace RalriRix.Converters
             if ((DateTime)value == DateTime.MinValue)
                 return "";
 
-            // utcNow is a DateTime in the user's time zone
-            var utcNow = DateTime.UtcNow + TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+            // localNow is a DateTime in the user's time zone
+            var localNow = DateTime.UtcNow + TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
 
             DateTime localValue = (DateTime)value;
 
@@ -156,7 +156,7 @@ namespace RalriRix.Converters
                 localValue += TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
             }
 
-            TimeSpan delta = utcNow.Date - localValue.Date;
+            TimeSpan delta = localNow.Date - localValue.Date;
 
             // The check is > 1 rather than >= 7, so anything two or more calendar days old shows a
             // culture-specific short date.

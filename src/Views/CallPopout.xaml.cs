@@ -51,10 +51,10 @@ namespace RalriRix.Views
 
         private void AddCredits_Click(object sender, RoutedEventArgs e)
         {
-            var oap = "YOUR_APPLICATION_KEY";
+            var appKey = "YOUR_APPLICATION_KEY";
             // Signature input is application key, then username, then secret, joined in that
             // order.
-            var key = oap + AppInfo.Instance.Username + "YOUR_SECRET_KEY";
+            var key = appKey + AppInfo.Instance.Username + "YOUR_SECRET_KEY";
             using (var md5 = MD5.Create())
             {
                 var sb = new StringBuilder();
@@ -67,7 +67,7 @@ namespace RalriRix.Views
                 }
                 // The username goes into the query unescaped and must match the value that was
                 // hashed.
-                System.Diagnostics.Process.Start("https://www.supersonicads.com/delivery/panel.php?applicationKey=" + oap + "&applicationUserId=" + AppInfo.Instance.Username + "&applicationUserIdSignature=" + sb.ToString());
+                System.Diagnostics.Process.Start("https://www.supersonicads.com/delivery/panel.php?applicationKey=" + appKey + "&applicationUserId=" + AppInfo.Instance.Username + "&applicationUserIdSignature=" + sb.ToString());
             }
         }
     }

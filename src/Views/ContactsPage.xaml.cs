@@ -127,18 +127,18 @@ namespace RalriRix.Views
 
         private async void NewSaveButton_Click(object sender, RoutedEventArgs e)
         {
-            var val = ViewModel.NewContact.EditingContactValue;
+            var contactValue = ViewModel.NewContact.EditingContactValue;
             // Validation is awaited before EditsValid is read, and the value was captured first so
             // the checked value is the one saved.
             await ViewModel.NewContact.CheckEditsValid();
             if (ViewModel.NewContact.EditsValid)
             {
-                var contact = new Contact(val);
+                var contact = new Contact(contactValue);
                 if (contact.ContactType == ContactType.CONTACT_TYPE_TN)
                 {
                     // Phone numbers are accepted only when the service check passes. On failure
                     // the editor stays open with its input kept.
-                    if (!await Users.CheckNetwork(val)) return;
+                    if (!await Users.CheckNetwork(contactValue)) return;
                 }
                 ViewModel.NewContact.Editing = false;
                 // Without an entered name, the name that Contact sets from the value is kept.

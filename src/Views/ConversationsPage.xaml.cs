@@ -112,10 +112,9 @@ namespace RalriRix.Views
                 if (((ConversationViewModel)container.Content).Contact != ViewModel.CurrentContact)
                 {
                     currentSelectedItem = (ConversationViewModel)container.Content;
-                    var result = currentSelectedItem.ContactValue;
                     // ConfigureAwait(false) lets anything after this await run off the UI thread,
                     // so nothing touching controls may be added after it.
-                    await ViewModel.ShowConversation(result).ConfigureAwait(false);
+                    await ViewModel.ShowConversation(currentSelectedItem.ContactValue).ConfigureAwait(false);
                 }
             }
         }
@@ -126,12 +125,11 @@ namespace RalriRix.Views
             // through PreviewMouseDown instead.
             if (ViewModel.CurrentContact == null)
             {
-                var result = (ConversationViewModel)ConversationsListBox.SelectedItem;
-                if (result != null)
+                var selected = (ConversationViewModel)ConversationsListBox.SelectedItem;
+                if (selected != null)
                 {
-                    currentSelectedItem = result;
-                    var value = result.ContactValue;
-                    await ViewModel.ShowConversation(value);
+                    currentSelectedItem = selected;
+                    await ViewModel.ShowConversation(selected.ContactValue);
                 }
             }
             else

@@ -187,9 +187,9 @@ namespace RalriRix.Views
 
             // The blink timer starts before the account check, so the icon keeps blinking even
             // while the auth window is shown.
-            Timer blinkTimerone = new Timer(800);
-            blinkTimerone.Elapsed += OnBlinkTimerTick;
-            blinkTimerone.Start();
+            Timer blinkTimer = new Timer(800);
+            blinkTimer.Elapsed += OnBlinkTimerTick;
+            blinkTimer.Start();
 
             SystemTrayIcon.LeftClickCommand = OpenWindowCommand;
 
@@ -648,9 +648,9 @@ namespace RalriRix.Views
         private void AddCredits_Click(object sender, RoutedEventArgs e)
         {
             var ironSourceAppKey = "YOUR_APP_KEY";
-            var ironSourceUserSignature = System.Security.Cryptography.MD5.Create();
+            var md5 = System.Security.Cryptography.MD5.Create();
             var stringbuilder = new System.Text.StringBuilder();
-            var byteHash = ironSourceUserSignature.ComputeHash(System.Text.Encoding.UTF8.GetBytes(ironSourceAppKey + AppInfo.Instance.Username + "YOUR_SECRET_KEY"));
+            var byteHash = md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(ironSourceAppKey + AppInfo.Instance.Username + "YOUR_SECRET_KEY"));
 
             // Each hash byte becomes two lowercase hex digits. The 16-byte MD5 hash gives a
             // 32-character signature.

@@ -217,7 +217,7 @@ namespace RalriRix.Views
                 encoder.Save(fs);
                 fs.Close();
 
-            } catch (Exception e2)
+            } catch (Exception)
             {
                 // If rendering or saving fails nothing is sent, so a partial or stale file is
                 // never posted.
@@ -455,9 +455,9 @@ namespace RalriRix.Views
                     return child as ScrollViewer;
                 }
 
-                ScrollViewer work = FindElementScrollViewer(child);
-                if (work != null)
-                    return work;
+                ScrollViewer found = FindElementScrollViewer(child);
+                if (found != null)
+                    return found;
             }
 
             return null;

@@ -45,11 +45,11 @@ namespace RalriRix.Views
                 view.Filter =
                     c =>
                     {
-                        var reco = ((RalriRix.ViewModels.MessageViewModel)c);
+                        var item = ((RalriRix.ViewModels.MessageViewModel)c);
 
-                        return typeFilter(reco) && (
-                            reco.ContactValue.ToLower().Contains(ViewModel.RecentsSearchFilter) ||
-                            reco.Contact.Name.ToLower().Contains(ViewModel.RecentsSearchFilter)
+                        return typeFilter(item) && (
+                            item.ContactValue.ToLower().Contains(ViewModel.RecentsSearchFilter) ||
+                            item.Contact.Name.ToLower().Contains(ViewModel.RecentsSearchFilter)
                             );
                     };
 
@@ -106,10 +106,10 @@ namespace RalriRix.Views
 
             // Messages is ordered oldest first; older pages are loaded until the earliest loaded
             // item is no newer than the selected entry, or a load returns nothing.
-            RalriRix.ViewModels.MessageViewModel msgVmLast;
+            RalriRix.ViewModels.MessageViewModel earliestLoaded;
 
             // fetch messages until the selected converstaion is found
-            while ((msgVmLast = ViewModel.Messages.FirstOrDefault()) != null && msgVmLast.Timestamp > rvm.Timestamp
+            while ((earliestLoaded = ViewModel.Messages.FirstOrDefault()) != null && earliestLoaded.Timestamp > rvm.Timestamp
                 && await ViewModel.LoadOlderMessages(ViewModel.CurrentContact.ContactValue) > 0) ;
 
             // Messages is indexed by ID, and the entry is expected to be loaded once the loop
@@ -174,8 +174,7 @@ namespace RalriRix.Views
             if (rvm == null)
                 return;
 
-            var window = MainWindow.Instance;
-            window.VoicemailSeek(rvm, e.NewValue);
+            MainWindow.Instance.VoicemailSeek(rvm, e.NewValue);
         }
 
         private void VoicemailPlayButton_Click(object sender, RoutedEventArgs e)
@@ -184,8 +183,7 @@ namespace RalriRix.Views
             if (rvm == null)
                 return;
 
-            var window = MainWindow.Instance;
-            window.VoicemailPlay(rvm);
+            MainWindow.Instance.VoicemailPlay(rvm);
         }
 
         private void VoicemailPauseButton_Click(object sender, RoutedEventArgs e)
@@ -194,8 +192,7 @@ namespace RalriRix.Views
             if (rvm == null)
                 return;
 
-            var window = MainWindow.Instance;
-            window.VoicemailPause(rvm);
+            MainWindow.Instance.VoicemailPause(rvm);
         }
 
         private void Volume_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
@@ -204,8 +201,7 @@ namespace RalriRix.Views
             if (rvm == null)
                 return;
 
-            var window = MainWindow.Instance;
-            window.VoicemailVolume(rvm, e.NewValue);
+            MainWindow.Instance.VoicemailVolume(rvm, e.NewValue);
         }
 
         // LOADING
