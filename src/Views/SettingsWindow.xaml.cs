@@ -170,7 +170,7 @@ namespace RalriRix.Views
       this.tabContext.SelectedForegroundBrush = (SolidColorBrush)((RadioButton)e.OriginalSource).Foreground;
     }
 
-    private async void TextBox_TextChanged(object sender, RoutedEventArgs e)
+    private async void TextBox_LostFocus(object sender, RoutedEventArgs e)
     {
       try
       {

@@ -14,13 +14,13 @@ namespace RalriRix.Views {
         public SignUpPage() {
             // The handler is attached before InitializeComponent so it is in place before the page
             // can load.
-            Loaded += SignUpWindow_Loaded;
+            Loaded += SignUpPage_Loaded;
             InitializeComponent();
         }
 
         #region Event handlers
 
-        private void SignUpWindow_Loaded(object sender, RoutedEventArgs e) {
+        private void SignUpPage_Loaded(object sender, RoutedEventArgs e) {
             FirstName.Focus();
         }
 
